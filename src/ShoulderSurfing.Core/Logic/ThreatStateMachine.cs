@@ -763,6 +763,27 @@ public class PresenceMonitor {
         }
     }
 
+    /// <summary>Starts tracking from a clean slate: no tracks, no grace period, state Safe.</summary>
+    public void StartMonitoring() {
+        StopMonitoring();
+    }
+
+    /// <summary>Drops all tracks and dwell so the next frame is judged afresh, then re-announces the current state.</summary>
+    public void ForceRefresh() {
+        lock (_threadLock) {
+            ResetDwellTimes();
+            _activeTracks.Clear();
+            _currentPrimaryTrackId = -1;
+            var tick = new AttentionTracker {
+                State = _currentState,
+                IsGracePeriodActive = IsGracePeriodActive,
+                GraceRemainingSeconds = GraceRemainingSeconds,
+                ActiveDwellSeconds = 0
+            };
+            StateChanged?.Invoke(_currentState, tick);
+        }
+    }
+
     /// <summary>Evaluates primary target tracking score by combining normalized surface area, physical distance, and boresight coordinate offset centering.</summary>
     private double EvaluatePrimaryScore(global::App.Calibration.TrackedFace face, ShieldSettings engine, int frameWidth, int frameHeight) {
         var area = face.Box.Width * face.Box.Height;

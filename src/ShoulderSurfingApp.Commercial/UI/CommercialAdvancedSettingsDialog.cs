@@ -332,7 +332,7 @@ namespace ShoulderSurfingApp.Commercial
                 };
                 if (dialog.ShowDialog(this) == true)
                 {
-                    if (_engine.CalibrationEngine.TryImportIntoSettings(dialog.FileName, out string result))
+                    if (_engine.CalibrationEngine.TryLoadProfile(dialog.FileName, out string result))
                     {
                         CalibrationStatusText.Text = StringTable.GetString437() + System.IO.Path.GetFileName(dialog.FileName);
                         CalibrationDetailText.Text =
