@@ -110,6 +110,7 @@ namespace App.Calibration
 
                     lock (syncRoot) {
                         var records = LoadSnapshots();
+                        records.RemoveAll(t => t.FilePath == filePath);
                         records.Insert(0, record);
 
                         int maxCount = Math.Max(10, settings.MaxIntrusionSnapshots);
