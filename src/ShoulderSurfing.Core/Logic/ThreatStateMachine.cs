@@ -770,18 +770,19 @@ public class PresenceMonitor {
 
     /// <summary>Drops all tracks and dwell so the next frame is judged afresh, then re-announces the current state.</summary>
     public void ForceRefresh() {
+        AttentionTracker tick;
         lock (_threadLock) {
             ResetDwellTimes();
             _activeTracks.Clear();
             _currentPrimaryTrackId = -1;
-            var tick = new AttentionTracker {
+            tick = new AttentionTracker {
                 State = _currentState,
                 IsGracePeriodActive = IsGracePeriodActive,
                 GraceRemainingSeconds = GraceRemainingSeconds,
                 ActiveDwellSeconds = 0
             };
-            StateChanged?.Invoke(_currentState, tick);
         }
+        StateChanged?.Invoke(tick.State, tick);
     }
 
     /// <summary>Evaluates primary target tracking score by combining normalized surface area, physical distance, and boresight coordinate offset centering.</summary>
