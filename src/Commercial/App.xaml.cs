@@ -114,6 +114,7 @@ public class App : Application
             LogError(StringTable.GetString375(), ex);
             MessageBox.Show(StringTable.GetString376() + ex.Message + StringTable.GetString377() + ex.StackTrace,
                 StringTable.GetString378(), MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown();
         }
     }
 

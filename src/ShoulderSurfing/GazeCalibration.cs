@@ -86,6 +86,7 @@ namespace App.Calibration
                     sample.DistanceMeters = face.EstimatedDistanceMeters;
                     sample.HeadYaw = face.Yaw;
                     sample.HeadPitch = face.Pitch;
+                    sample.FacialAsymmetryIndex = face.FacialAsymmetryIndex;
                     sample.CorrectedHeadYaw = face.CorrectedYaw;
                     sample.EyeYaw = face.EyeYaw;
                     sample.EyePitch = face.EyePitch;

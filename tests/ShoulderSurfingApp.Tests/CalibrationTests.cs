@@ -150,4 +150,25 @@ public class LearningTests
         Assert.Equal(defaults.Bias, learner.CurrentWeights.Bias);
         Assert.Equal(before, learner.PredictProbability(LookingFace));
     }
+
+    [Fact]
+    public void RecordedFacesTrainTheWeightThatPredictionAppliesToFacialAsymmetry()
+    {
+        var calibration = new GazeCalibration(new ShieldSettings());
+        var asymmetricFace = new TrackedFace { FacialAsymmetryIndex = 0.8, Pitch = -5, EstimatedDistanceMeters = 1.0 };
+
+        double LearnedFrom(TrackedFace face)
+        {
+            GazeCalibrator.Instance.Reset();
+            calibration.RecordSample(ExecutionOption.ConfirmedThreat, face, 640, 360, out _);
+            calibration.RecordSample(ExecutionOption.ConfirmedThreat, face, 640, 360, out _);
+            return GazeCalibrator.Instance.PredictProbability(asymmetricFace);
+        }
+
+        double afterSymmetricThreats = LearnedFrom(new TrackedFace { Yaw = 40, Pitch = -5, EstimatedDistanceMeters = 1.0 });
+        double afterAsymmetricThreats = LearnedFrom(asymmetricFace);
+        GazeCalibrator.Instance.Reset();
+
+        Assert.True(afterAsymmetricThreats > afterSymmetricThreats + 0.05, $"{afterAsymmetricThreats} vs {afterSymmetricThreats}");
+    }
 }

@@ -14,6 +14,7 @@ public class GazeSample
     public double DistanceMeters { get; set; }
     public double HeadYaw { get; set; }
     public double HeadPitch { get; set; }
+    public double FacialAsymmetryIndex { get; set; }
     public double CorrectedHeadYaw { get; set; }
     public double EyeYaw { get; set; }
     public double EyePitch { get; set; }

@@ -428,7 +428,7 @@ public class PresenceMonitor {
                     if (bystander.IsLookingAtScreen) {
                         track.ConsecutiveLookFrames++;
                         track.ConsecutiveMissFrames = 0;
-                        if (!track.dwellStopwatch.IsRunning) track.dwellStopwatch.Restart();
+                        if (!track.dwellStopwatch.IsRunning) track.dwellStopwatch.Start();
 
                         var elapsed = track.dwellStopwatch.Elapsed.TotalSeconds;
                         track.DwellSeconds = Math.Round(elapsed, 1);

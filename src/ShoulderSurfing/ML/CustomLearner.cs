@@ -157,6 +157,7 @@ namespace App.Calibration
                     DistanceMeters = ev.DistanceMeters,
                     HeadYaw = feedback == ExecutionOption.FalseAlarm ? 0.0 : ev.HeadYaw,
                     HeadPitch = ev.HeadPitch,
+                    FacialAsymmetryIndex = ev.FacialAsymmetryIndex,
                     CorrectedHeadYaw = feedback == ExecutionOption.FalseAlarm ? 0.0 : ev.CorrectedHeadYaw,
                     EyeYaw = ev.EyeYaw,
                     EyePitch = ev.EyePitch,
@@ -180,6 +181,7 @@ namespace App.Calibration
                     NormalizedX = -s1.NormalizedX,
                     HeadYaw = -s1.HeadYaw,
                     HeadPitch = s1.HeadPitch,
+                    FacialAsymmetryIndex = -s1.FacialAsymmetryIndex,
                     CorrectedHeadYaw = -s1.CorrectedHeadYaw,
                     EyeYaw = -s1.EyeYaw,
                     EyePitch = s1.EyePitch,
@@ -207,7 +209,7 @@ namespace App.Calibration
         {
             double gazeF = Math.Clamp(Math.Abs(s.GazeErrorYaw != 0 ? s.GazeErrorYaw : s.CorrectedHeadYaw) / 42.0, 0.0, 2.5);
             double pitchF = Math.Clamp(Math.Abs(s.HeadPitch - -5.0) / 20.0, 0.0, 2.5);
-            double yawF = Math.Clamp(Math.Abs(s.HeadYaw) / 42.0, 0.0, 2.5);
+            double asymF = Math.Clamp(Math.Abs(s.FacialAsymmetryIndex) / 0.4, 0.0, 2.5);
 
             double proxF = 0.0;
             if (s.EyeConfidence >= 0.45f)
@@ -230,7 +232,7 @@ namespace App.Calibration
 
             double distF = Math.Clamp((s.DistanceMeters - 1.2) / 1.5, 0.0, 1.5);
 
-            return new double[] { gazeF, pitchF, yawF, proxF, eyePitchF, distF };
+            return new double[] { gazeF, pitchF, asymF, proxF, eyePitchF, distF };
         }
 
         /// <summary>

@@ -188,12 +188,12 @@ namespace App.Calibration
 
                         object startValue = entry.GetValue(StringTable.GetString144());
                         object stopValue = entry.GetValue(StringTable.GetString145());
-                        if (startValue is long start && stopValue is long stop && stop > 0)
+                        if (startValue is long start && stopValue is long stop && start > 0)
                         {
-                            long age = now - stop;
+                            long age = now - Math.Max(start, stop);
                             if (age < 648000000000L)
                             {
-                                if (start == 0 || stop > start)
+                                if (stop == 0 || start > stop)
                                 {
                                     appName = FriendlyName(subKeyName);
                                     if (microphone) appName += StringTable.GetString146();
