@@ -130,7 +130,7 @@ namespace ShoulderSurfingApp.Commercial
             if (_settings == null || _suppressEvents) return;
 
             var level = (int)Math.Round(e.NewValue);
-            _settings.SensitivityLevel = (ExecutionPriority)level;
+            _settings.SensitivityLevel = (SensitivityLevel)level;
 
             UpdateSensitivityLabel(level);
 
@@ -139,17 +139,17 @@ namespace ShoulderSurfingApp.Commercial
             // immediately to the live engine and the Settings tab displays correctly.
             if (_settings.AutoDwellTime)
             {
-                switch ((ExecutionPriority)level)
+                switch ((SensitivityLevel)level)
                 {
-                    case ExecutionPriority.Low:
+                    case SensitivityLevel.Low:
                         _settings.DwellThresholdSeconds = 2.0;
                         _settings.TargetFps = 2.5;
                         break;
-                    case ExecutionPriority.Standard:
+                    case SensitivityLevel.Standard:
                         _settings.DwellThresholdSeconds = 1.5;
                         _settings.TargetFps = 2.5;
                         break;
-                    case ExecutionPriority.Elevated:
+                    case SensitivityLevel.High:
                         _settings.DwellThresholdSeconds = 1.3;
                         _settings.TargetFps = 6.0;
                         break;
@@ -158,11 +158,11 @@ namespace ShoulderSurfingApp.Commercial
             else
             {
                 // In manual mode, still set the FPS for the selected level
-                switch ((ExecutionPriority)level)
+                switch ((SensitivityLevel)level)
                 {
-                    case ExecutionPriority.Low:      _settings.TargetFps = 2.5; break;
-                    case ExecutionPriority.Standard: _settings.TargetFps = 2.5; break;
-                    case ExecutionPriority.Elevated: _settings.TargetFps = 6.0; break;
+                    case SensitivityLevel.Low:      _settings.TargetFps = 2.5; break;
+                    case SensitivityLevel.Standard: _settings.TargetFps = 2.5; break;
+                    case SensitivityLevel.High: _settings.TargetFps = 6.0; break;
                 }
             }
 
@@ -253,9 +253,9 @@ namespace ShoulderSurfingApp.Commercial
         {
             if (SensitivityTitle == null || SensitivityHint == null) return;
 
-            switch ((ExecutionPriority)level)
+            switch ((SensitivityLevel)level)
             {
-                case ExecutionPriority.Low:
+                case SensitivityLevel.Low:
                     SensitivityTitle.Text = StringTable.GetString418();
                     SensitivityTitle.Foreground = (System.Windows.Media.Brush)FindResource(StringTable.GetString415());
                     if (SensitivityIcon != null)
@@ -265,7 +265,7 @@ namespace ShoulderSurfingApp.Commercial
                     }
                     SensitivityHint.Text = StringTable.GetString420();
                     break;
-                case ExecutionPriority.Standard:
+                case SensitivityLevel.Standard:
                     SensitivityTitle.Text = StringTable.GetString421();
                     SensitivityTitle.Foreground = (System.Windows.Media.Brush)FindResource(StringTable.GetString410());
                     if (SensitivityIcon != null)
@@ -275,7 +275,7 @@ namespace ShoulderSurfingApp.Commercial
                     }
                     SensitivityHint.Text = StringTable.GetString423();
                     break;
-                case ExecutionPriority.Elevated:
+                case SensitivityLevel.High:
                     SensitivityTitle.Text = StringTable.GetString424();
                     SensitivityTitle.Foreground = (System.Windows.Media.Brush)FindResource(StringTable.GetString425());
                     if (SensitivityIcon != null)

@@ -155,7 +155,7 @@ namespace ShoulderSurfingApp.Commercial
 
                     ApplyStyleForState();
                     SnapToStoredPosition();
-                    if (_settings.NotchStyle != ProviderKind.Floating)
+                    if (_settings.NotchStyle != NotchStyle.Floating)
                     {
                         Show();
                     }
@@ -167,10 +167,10 @@ namespace ShoulderSurfingApp.Commercial
                     SensitivitySlider.Value = (int)_settings.SensitivityLevel;
                     UpdateEffectivenessDisplay((int)_settings.SensitivityLevel);
                 }
-                if (ShieldMode0Radio != null) ShieldMode0Radio.IsChecked = _settings.ShieldMode == ProviderState.Privacy;
-                if (ShieldMode1Radio != null) ShieldMode1Radio.IsChecked = _settings.ShieldMode == ProviderState.Mitigation;
-                if (ShieldMode2Radio != null) ShieldMode2Radio.IsChecked = _settings.ShieldMode == ProviderState.Speed;
-                if (ShieldMode3Radio != null) ShieldMode3Radio.IsChecked = _settings.ShieldMode == ProviderState.Speed2026;
+                if (ShieldMode0Radio != null) ShieldMode0Radio.IsChecked = _settings.ShieldMode == ShieldMode.Privacy;
+                if (ShieldMode1Radio != null) ShieldMode1Radio.IsChecked = _settings.ShieldMode == ShieldMode.Mitigation;
+                if (ShieldMode2Radio != null) ShieldMode2Radio.IsChecked = _settings.ShieldMode == ShieldMode.Speed;
+                if (ShieldMode3Radio != null) ShieldMode3Radio.IsChecked = _settings.ShieldMode == ShieldMode.Instant;
 
                 UpdateLicenseDisplay();
             }
@@ -243,7 +243,7 @@ namespace ShoulderSurfingApp.Commercial
             bool isGated = IsUnlicensed();
 
             var pulse = (Storyboard)FindResource(StringTable.GetString457());
-            LogSeverity state = _engine?.StateMachine?.CurrentState ?? LogSeverity.Safe;
+            ThreatState state = _engine?.StateMachine?.CurrentState ?? ThreatState.Safe;
 
             if (isGated)
             {
@@ -307,7 +307,7 @@ namespace ShoulderSurfingApp.Commercial
                 if (ContentScroller != null) ContentScroller.Opacity = 1.0;
                 if (OverlayBorder != null) OverlayBorder.Visibility = Visibility.Collapsed;
 
-                if (state == LogSeverity.Safe)
+                if (state == ThreatState.Safe)
                 {
                     if (StatusDot != null) StatusDot.Fill = _safeBrush;
                     if (StatusHalo != null)
@@ -357,7 +357,7 @@ namespace ShoulderSurfingApp.Commercial
                         currentText.StartsWith(StringTable.GetString463()) ||
                         currentText == string.Empty)
                     {
-                        if (state == LogSeverity.Safe)
+                        if (state == ThreatState.Safe)
                         {
                             StatusText.Text = GetLicenseDisplayText();
                             if (status.IsSoloTestingActive || (_settings != null && _settings.SoloTestMode))
@@ -372,13 +372,13 @@ namespace ShoulderSurfingApp.Commercial
             }
         }
 
-        private void UpdateLocalizedStateTexts(LogSeverity state)
+        private void UpdateLocalizedStateTexts(ThreatState state)
         {
             if (DetailText == null || _licenseAndTrialManager == null) return;
             var status = _licenseAndTrialManager.LicenseInfo;
             bool isSolo = status.IsSoloTestingActive || (_settings != null && _settings.SoloTestMode);
 
-            if (state == LogSeverity.Safe)
+            if (state == ThreatState.Safe)
             {
                 if (isSolo)
                 {
@@ -414,14 +414,14 @@ namespace ShoulderSurfingApp.Commercial
                     DetailText.Foreground = _subtextBrush;
                 }
             }
-            else if (state == LogSeverity.GracePeriod)
+            else if (state == ThreatState.Staring)
             {
                 DetailText.Text = StringTable.GetString471();
                 DetailText.Foreground = _warnBrush;
             }
-            else if (state == LogSeverity.Triggered)
+            else if (state == ThreatState.Confirmed)
             {
-                DetailText.Text = _settings != null && _settings.ShieldMode == ProviderState.Speed2026 ? StringTable.GetString473() : StringTable.GetString472();
+                DetailText.Text = _settings != null && _settings.ShieldMode == ShieldMode.Instant ? StringTable.GetString473() : StringTable.GetString472();
                 DetailText.Foreground = _triggerBrush;
             }
         }
@@ -459,13 +459,13 @@ namespace ShoulderSurfingApp.Commercial
                     return;
                 }
 
-                if (analysis.State == LogSeverity.GracePeriod)
+                if (analysis.State == ThreatState.Staring)
                 {
                     StatusText.Text = $"{StringTable.GetString586()}{analysis.ActiveDwellSeconds.ToString(StringTable.GetString14())}{StringTable.GetString454()}";
                     return;
                 }
 
-                if (analysis.State == LogSeverity.Safe)
+                if (analysis.State == ThreatState.Safe)
                 {
                     if (StatusText.Text.StartsWith(StringTable.GetString587()) ||
                         StatusText.Text.StartsWith(StringTable.GetString588()) ||
@@ -479,7 +479,7 @@ namespace ShoulderSurfingApp.Commercial
                         StatusDot.Fill = _safeBrush;
                         StatusHalo.Fill = _safeBgBrush;
                         IndicatorDot.Fill = _safeBrush;
-                        UpdateLocalizedStateTexts(LogSeverity.Safe);
+                        UpdateLocalizedStateTexts(ThreatState.Safe);
                         StatusHalo.Opacity = 0.4;
                     }
                 }
@@ -511,13 +511,13 @@ namespace ShoulderSurfingApp.Commercial
                     StatusDot.Fill = _safeBrush;
                     StatusHalo.Fill = _safeBgBrush;
                     IndicatorDot.Fill = _safeBrush;
-                    UpdateLocalizedStateTexts(LogSeverity.Safe);
+                    UpdateLocalizedStateTexts(ThreatState.Safe);
                     StatusHalo.Opacity = 0.4;
                 }
             }));
         }
 
-        private void HandleStateChanged(LogSeverity state, AttentionTracker analysis)
+        private void HandleStateChanged(ThreatState state, AttentionTracker analysis)
         {
             Dispatcher.Invoke(() =>
             {
@@ -544,7 +544,7 @@ namespace ShoulderSurfingApp.Commercial
 
                 switch (state)
                 {
-                    case LogSeverity.Safe:
+                    case ThreatState.Safe:
                         StatusDot.Fill = _safeBrush;
                         StatusHalo.Fill = _safeBgBrush;
                         IndicatorDot.Fill = _safeBrush;
@@ -553,26 +553,26 @@ namespace ShoulderSurfingApp.Commercial
                             : GetLicenseDisplayText();
                         bool isSolo = _licenseAndTrialManager != null && (_licenseAndTrialManager.LicenseInfo.IsSoloTestingActive || (_settings != null && _settings.SoloTestMode));
                         StatusText.Foreground = isSolo ? (Brush)FindResource(StringTable.GetString415()) : _idleTextBrush;
-                        UpdateLocalizedStateTexts(LogSeverity.Safe);
+                        UpdateLocalizedStateTexts(ThreatState.Safe);
                         pulse.Stop();
                         StatusHalo.Opacity = 0.4;
                         break;
-                    case LogSeverity.GracePeriod:
+                    case ThreatState.Staring:
                         StatusDot.Fill = _warnBrush;
                         StatusHalo.Fill = _warnBgBrush;
                         IndicatorDot.Fill = _warnBrush;
                         StatusText.Text = $"{StringTable.GetString586()}{analysis.ActiveDwellSeconds.ToString(StringTable.GetString14())}{StringTable.GetString454()}";
                         StatusText.Foreground = _warnBrush;
-                        UpdateLocalizedStateTexts(LogSeverity.GracePeriod);
+                        UpdateLocalizedStateTexts(ThreatState.Staring);
                         pulse.Begin();
                         break;
-                    case LogSeverity.Triggered:
+                    case ThreatState.Confirmed:
                         StatusDot.Fill = _triggerBrush;
                         StatusHalo.Fill = _triggerBgBrush;
                         IndicatorDot.Fill = _triggerBrush;
                         StatusText.Text = StringTable.GetString589();
                         StatusText.Foreground = _triggerBrush;
-                        UpdateLocalizedStateTexts(LogSeverity.Triggered);
+                        UpdateLocalizedStateTexts(ThreatState.Confirmed);
                         pulse.Begin();
                         break;
                 }
@@ -603,7 +603,7 @@ namespace ShoulderSurfingApp.Commercial
                 {
                     WindowState = WindowState.Normal;
                 }
-                if (_settings.NotchStyle == ProviderKind.Floating)
+                if (_settings.NotchStyle == NotchStyle.Floating)
                 {
                     ApplyStyleForState();
                 }
@@ -834,7 +834,7 @@ namespace ShoulderSurfingApp.Commercial
             double windowWidth = 400;
             double windowHeight = 56;
 
-            if (_settings.NotchStyle == ProviderKind.Standard)
+            if (_settings.NotchStyle == NotchStyle.Standard)
             {
                 if (!_isExpanded)
                 {
@@ -856,7 +856,7 @@ namespace ShoulderSurfingApp.Commercial
                     Grid.SetColumn(HeaderGrid, 0);
                 }
             }
-            else if (_settings.NotchStyle == ProviderKind.Floating)
+            else if (_settings.NotchStyle == NotchStyle.Floating)
             {
                 if (!_isExpanded)
                 {
@@ -1004,8 +1004,8 @@ namespace ShoulderSurfingApp.Commercial
             NotchBorder.HorizontalAlignment = HorizontalAlignment.Center;
             NotchBorder.Margin = new Thickness(0, -4, 0, 0);
 
-            double fromWidth = NotchBorder.ActualWidth > 0 ? NotchBorder.ActualWidth : (_settings.NotchStyle == ProviderKind.Standard ? 58 : 230);
-            double fromHeight = NotchBorder.ActualHeight > 0 ? NotchBorder.ActualHeight : (_settings.NotchStyle == ProviderKind.Standard ? 28 : 38);
+            double fromWidth = NotchBorder.ActualWidth > 0 ? NotchBorder.ActualWidth : (_settings.NotchStyle == NotchStyle.Standard ? 58 : 230);
+            double fromHeight = NotchBorder.ActualHeight > 0 ? NotchBorder.ActualHeight : (_settings.NotchStyle == NotchStyle.Standard ? 28 : 38);
 
             DoubleAnimation pillFadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(50)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
             pillFadeOut.Completed += (s, e) =>
@@ -1048,8 +1048,8 @@ namespace ShoulderSurfingApp.Commercial
             if (!_isExpanded) return;
             _isExpanded = false;
 
-            double targetWidth = _settings.NotchStyle == ProviderKind.Standard ? 58 : 230;
-            double targetHeight = _settings.NotchStyle == ProviderKind.Standard ? 28 : 38;
+            double targetWidth = _settings.NotchStyle == NotchStyle.Standard ? 58 : 230;
+            double targetHeight = _settings.NotchStyle == NotchStyle.Standard ? 28 : 38;
             double fromWidth = NotchBorder.ActualWidth > 0 ? NotchBorder.ActualWidth : 380;
             double fromHeight = NotchBorder.ActualHeight > 0 ? NotchBorder.ActualHeight : 504;
 
@@ -1088,7 +1088,7 @@ namespace ShoulderSurfingApp.Commercial
                 CollapsedGrid.Opacity = 0;
                 ApplyStyleForState();
 
-                if (_settings.NotchStyle == ProviderKind.Floating)
+                if (_settings.NotchStyle == NotchStyle.Floating)
                 {
                     Hide();
                     return;
@@ -1111,7 +1111,7 @@ namespace ShoulderSurfingApp.Commercial
             NotchBorder.BeginAnimation(FrameworkElement.HeightProperty, heightAnim);
         }
 
-        private void UpdateSettingsPillVisuals(ProviderKind style)
+        private void UpdateSettingsPillVisuals(NotchStyle style)
         {
             if (ModeBorderOne == null || ModeBorderTwo == null || ModeBorderThree == null) return;
 
@@ -1141,20 +1141,20 @@ namespace ShoulderSurfingApp.Commercial
 
             switch (style)
             {
-                case ProviderKind.Compact:
+                case NotchStyle.Compact:
                     ModeBorderOne.Background = cyanBgBrush;
                     ModeBorderOne.BorderBrush = cyanBorderBrush;
                     ModeTextOne.Foreground = compactActiveBrush;
                     if (ModeIconOne != null) ModeIconOne.Fill = compactActiveBrush;
                     if (ModeDescriptionText != null) ModeDescriptionText.Text = StringTable.GetString478();
                     break;
-                case ProviderKind.Standard:
+                case NotchStyle.Standard:
                     ModeBorderTwo.Background = greenBgBrush;
                     ModeBorderTwo.BorderBrush = greenBorderBrush;
                     ModeTextTwo.Foreground = standardActiveBrush;
                     if (ModeDescriptionText != null) ModeDescriptionText.Text = StringTable.GetString479();
                     break;
-                case ProviderKind.Floating:
+                case NotchStyle.Floating:
                     ModeBorderThree.Background = grayBgBrush;
                     ModeBorderThree.BorderBrush = grayBorderBrush;
                     ModeTextThree.Foreground = floatingActiveBrush;
@@ -1167,7 +1167,7 @@ namespace ShoulderSurfingApp.Commercial
         /// <summary>
         /// Changes the notch style choice from the settings panel and animates the collapsed pill.
         /// </summary>
-        public void SetNotchStyle(ProviderKind style)
+        public void SetNotchStyle(NotchStyle style)
         {
             if (IsUnlicensed())
             {
@@ -1178,7 +1178,7 @@ namespace ShoulderSurfingApp.Commercial
             if (_settings == null) return;
             if (_settings.NotchStyle == style) return; // Prevent redundant triggering
 
-            ProviderKind oldStyle = _settings.NotchStyle;
+            NotchStyle oldStyle = _settings.NotchStyle;
             _settings.NotchStyle = style;
             UpdateSettingsPillVisuals(style);
             _settings.SaveSettings();
@@ -1189,11 +1189,11 @@ namespace ShoulderSurfingApp.Commercial
             }
         }
 
-        private void AnimateStyleMorph(ProviderKind oldStyle, ProviderKind newStyle)
+        private void AnimateStyleMorph(NotchStyle oldStyle, NotchStyle newStyle)
         {
             if (_isExpanded) return;
 
-            if (newStyle == ProviderKind.Floating)
+            if (newStyle == NotchStyle.Floating)
             {
                 // Fade out the pill, then hide the window
                 DoubleAnimation fadeOutAnim = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(150)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
@@ -1202,7 +1202,7 @@ namespace ShoulderSurfingApp.Commercial
                 return;
             }
 
-            if (oldStyle == ProviderKind.Floating)
+            if (oldStyle == NotchStyle.Floating)
             {
                 // Restore out of floating back into a pill anchored at the top
                 ApplyStyleForState();
@@ -1216,7 +1216,7 @@ namespace ShoulderSurfingApp.Commercial
             }
 
             double currentCenter = this.Left + (this.Width / 2);
-            if (newStyle == ProviderKind.Standard)
+            if (newStyle == NotchStyle.Standard)
             {
                 // Shrink to Standard
                 double targetWidth = 58;
@@ -1234,7 +1234,7 @@ namespace ShoulderSurfingApp.Commercial
                 DoubleAnimation standardHeightAnim = new DoubleAnimation(NotchBorder.ActualHeight, targetHeight, TimeSpan.FromMilliseconds(200)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
                 standardHeightAnim.Completed += (s, e) =>
                 {
-                    if (_settings.NotchStyle != ProviderKind.Standard) return;
+                    if (_settings.NotchStyle != NotchStyle.Standard) return;
                     NotchBorder.Width = targetWidth;
                     NotchBorder.Height = targetHeight;
                     NotchBorder.BeginAnimation(FrameworkElement.WidthProperty, null);
@@ -1285,7 +1285,7 @@ namespace ShoulderSurfingApp.Commercial
             DoubleAnimation compactHeightAnim = new DoubleAnimation(NotchBorder.ActualHeight, compactHeight, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
             compactHeightAnim.Completed += (s, e) =>
             {
-                if (_settings.NotchStyle != ProviderKind.Compact) return;
+                if (_settings.NotchStyle != NotchStyle.Compact) return;
                 NotchBorder.Width = compactWidth;
                 NotchBorder.Height = compactHeight;
                 NotchBorder.BeginAnimation(FrameworkElement.WidthProperty, null);
@@ -1321,7 +1321,7 @@ namespace ShoulderSurfingApp.Commercial
 
         private void OnCompactContentFadedOut(object sender, EventArgs e)
         {
-            if (_settings.NotchStyle == ProviderKind.Standard)
+            if (_settings.NotchStyle == NotchStyle.Standard)
             {
                 if (CompactStatusPanel != null) CompactStatusPanel.Visibility = Visibility.Collapsed;
                 if (CompactGrid != null) CompactGrid.Visibility = Visibility.Collapsed;
@@ -1342,7 +1342,7 @@ namespace ShoulderSurfingApp.Commercial
                 ShowLicenseDialog();
                 return;
             }
-            SetNotchStyle(ProviderKind.Compact);
+            SetNotchStyle(NotchStyle.Compact);
         }
 
         private void OnNavigateMinimalistClick(object sender, MouseButtonEventArgs e)
@@ -1352,7 +1352,7 @@ namespace ShoulderSurfingApp.Commercial
                 ShowLicenseDialog();
                 return;
             }
-            SetNotchStyle(ProviderKind.Standard);
+            SetNotchStyle(NotchStyle.Standard);
         }
 
         private void OnNavigateFloatingClick(object sender, MouseButtonEventArgs e)
@@ -1362,7 +1362,7 @@ namespace ShoulderSurfingApp.Commercial
                 ShowLicenseDialog();
                 return;
             }
-            SetNotchStyle(ProviderKind.Floating);
+            SetNotchStyle(NotchStyle.Floating);
         }
 
         private void OnCollapseButtonClick(object sender, RoutedEventArgs e)
@@ -1486,22 +1486,22 @@ namespace ShoulderSurfingApp.Commercial
             }
 
             int level = (int)Math.Round(e.NewValue);
-            _settings.SensitivityLevel = (ExecutionPriority)level;
+            _settings.SensitivityLevel = (SensitivityLevel)level;
             UpdateEffectivenessDisplay(level);
 
             if (_settings.AutoDwellTime)
             {
-                switch ((ExecutionPriority)level)
+                switch ((SensitivityLevel)level)
                 {
-                    case ExecutionPriority.LowSensitivity:
+                    case SensitivityLevel.Low:
                         _settings.DwellThresholdSeconds = 2.0;
                         _settings.TargetFps = 2.5;
                         break;
-                    case ExecutionPriority.MediumSensitivity:
+                    case SensitivityLevel.Standard:
                         _settings.DwellThresholdSeconds = 1.5;
                         _settings.TargetFps = 2.5;
                         break;
-                    case ExecutionPriority.HighSensitivity:
+                    case SensitivityLevel.High:
                         _settings.DwellThresholdSeconds = 1.3;
                         _settings.TargetFps = 6.0;
                         break;
@@ -1509,13 +1509,13 @@ namespace ShoulderSurfingApp.Commercial
             }
             else
             {
-                switch ((ExecutionPriority)level)
+                switch ((SensitivityLevel)level)
                 {
-                    case ExecutionPriority.LowSensitivity:
-                    case ExecutionPriority.MediumSensitivity:
+                    case SensitivityLevel.Low:
+                    case SensitivityLevel.Standard:
                         _settings.TargetFps = 2.5;
                         break;
-                    case ExecutionPriority.HighSensitivity:
+                    case SensitivityLevel.High:
                         _settings.TargetFps = 6.0;
                         break;
                 }
@@ -1528,9 +1528,9 @@ namespace ShoulderSurfingApp.Commercial
         {
             if (SensitivityLabel == null || SensitivityDescription == null) return;
 
-            switch ((ExecutionPriority)level)
+            switch ((SensitivityLevel)level)
             {
-                case ExecutionPriority.LowSensitivity:
+                case SensitivityLevel.Low:
                     SensitivityLabel.Text = StringTable.GetString418();
                     SensitivityLabel.Foreground = (Brush)FindResource(StringTable.GetString415());
                     if (SensitivityIcon != null)
@@ -1540,7 +1540,7 @@ namespace ShoulderSurfingApp.Commercial
                     }
                     SensitivityDescription.Text = StringTable.GetString420();
                     break;
-                case ExecutionPriority.MediumSensitivity:
+                case SensitivityLevel.Standard:
                     SensitivityLabel.Text = StringTable.GetString421();
                     SensitivityLabel.Foreground = (Brush)FindResource(StringTable.GetString410());
                     if (SensitivityIcon != null)
@@ -1550,7 +1550,7 @@ namespace ShoulderSurfingApp.Commercial
                     }
                     SensitivityDescription.Text = StringTable.GetString423();
                     break;
-                case ExecutionPriority.HighSensitivity:
+                case SensitivityLevel.High:
                     SensitivityLabel.Text = StringTable.GetString424();
                     SensitivityLabel.Foreground = (Brush)FindResource(StringTable.GetString425());
                     if (SensitivityIcon != null)
@@ -1574,19 +1574,19 @@ namespace ShoulderSurfingApp.Commercial
 
             if (ShieldMode0Radio != null && ShieldMode0Radio.IsChecked == true)
             {
-                _settings.ShieldMode = ProviderState.Privacy;
+                _settings.ShieldMode = ShieldMode.Privacy;
             }
             else if (ShieldMode1Radio != null && ShieldMode1Radio.IsChecked == true)
             {
-                _settings.ShieldMode = ProviderState.Mitigation;
+                _settings.ShieldMode = ShieldMode.Mitigation;
             }
             else if (ShieldMode2Radio != null && ShieldMode2Radio.IsChecked == true)
             {
-                _settings.ShieldMode = ProviderState.Speed;
+                _settings.ShieldMode = ShieldMode.Speed;
             }
             else if (ShieldMode3Radio != null && ShieldMode3Radio.IsChecked == true)
             {
-                _settings.ShieldMode = ProviderState.Speed2026;
+                _settings.ShieldMode = ShieldMode.Instant;
             }
             _settings.SaveSettings();
         }
@@ -1673,8 +1673,8 @@ namespace ShoulderSurfingApp.Commercial
                 PressScale.ScaleY = 1.0;
             }
 
-            var currentState = _engine?.StateMachine?.CurrentState ?? LogSeverity.Safe;
-            if (currentState == LogSeverity.GracePeriod)
+            var currentState = _engine?.StateMachine?.CurrentState ?? ThreatState.Safe;
+            if (currentState == ThreatState.Staring)
             {
                 if (StatusDot != null)
                 {
@@ -1691,7 +1691,7 @@ namespace ShoulderSurfingApp.Commercial
                 }
                 storyboard?.Begin();
             }
-            else if (currentState == LogSeverity.Triggered)
+            else if (currentState == ThreatState.Confirmed)
             {
                 if (StatusDot != null)
                 {

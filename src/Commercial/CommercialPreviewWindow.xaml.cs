@@ -204,7 +204,7 @@ namespace ShoulderSurfingApp.Commercial
                 {
                     switch (snapshot.State)
                     {
-                        case LogSeverity.Away:
+                        case ThreatState.Safe:
                             if (snapshot.IsGracePeriodActive)
                             {
                                 statusEllipse.Fill = (Brush)FindResource(StringTable.GetString597());
@@ -224,12 +224,12 @@ namespace ShoulderSurfingApp.Commercial
                                 StatusText.Foreground = (Brush)FindResource(StringTable.GetString410());
                             }
                             break;
-                        case LogSeverity.Near:
+                        case ThreatState.Staring:
                             statusEllipse.Fill = (Brush)FindResource(StringTable.GetString495());
                             StatusText.Text = $@"{StringTable.GetString601()}{snapshot.ActiveDwellSeconds.ToString(StringTable.GetString14())}{StringTable.GetString602()}{_settings.DwellThresholdSeconds.ToString(StringTable.GetString14())}{StringTable.GetString454()}";
                             StatusText.Foreground = (Brush)FindResource(StringTable.GetString425());
                             break;
-                        case LogSeverity.Far:
+                        case ThreatState.Confirmed:
                             statusEllipse.Fill = (Brush)FindResource(StringTable.GetString603());
                             StatusText.Text = StringTable.GetString604();
                             StatusText.Foreground = (Brush)FindResource(StringTable.GetString605());
@@ -239,7 +239,7 @@ namespace ShoulderSurfingApp.Commercial
             }));
         }
 
-        private void OnStateChanged(LogSeverity oldState, AttentionTracker snapshot)
+        private void OnStateChanged(ThreatState oldState, AttentionTracker snapshot)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() =>
             {

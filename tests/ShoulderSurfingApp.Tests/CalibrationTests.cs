@@ -21,8 +21,8 @@ public class CalibrationTests
     {
         var source = new ShieldSettings { GazeSensitivityDegrees = 30, EyeYawSlackDegrees = 12, MaxThreatDistanceMeters = 2.0 };
         var exporter = new GazeCalibration(source);
-        exporter.RecordSample(ExecutionOption.Bystander, FaceWithGazeError(35), 640, 360, out _);
-        exporter.RecordSample(ExecutionOption.EyeTracking, FaceWithGazeError(5), 640, 360, out _);
+        exporter.RecordSample(SampleType.MissedBystander, FaceWithGazeError(35), 640, 360, out _);
+        exporter.RecordSample(SampleType.EyeTrackingFalseAlarm, FaceWithGazeError(5), 640, 360, out _);
         string file = exporter.SaveProfile(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "profile.json"));
 
         var target = new ShieldSettings();
@@ -66,12 +66,12 @@ public class CalibrationTests
         var settings = new ShieldSettings();
         var calibration = new GazeCalibration(settings);
 
-        calibration.RecordSample(ExecutionOption.Looking, FaceWithGazeError(20), 640, 360, out _);
+        calibration.RecordSample(SampleType.FalseAlarm, FaceWithGazeError(20), 640, 360, out _);
         Assert.Equal(18.5, settings.GazeYawThresholdDegrees);
         Assert.Equal(1.4, settings.DwellThresholdSeconds);
 
         for (int i = 0; i < 10; i++)
-            calibration.RecordSample(ExecutionOption.Looking, FaceWithGazeError(1), 640, 360, out _);
+            calibration.RecordSample(SampleType.FalseAlarm, FaceWithGazeError(1), 640, 360, out _);
         Assert.Equal(12, settings.GazeYawThresholdDegrees);
         Assert.Equal(2.8, settings.DwellThresholdSeconds);
     }
@@ -82,13 +82,13 @@ public class CalibrationTests
         var settings = new ShieldSettings();
         var calibration = new GazeCalibration(settings);
 
-        calibration.RecordSample(ExecutionOption.Bystander, FaceWithGazeError(41), 640, 360, out string message);
+        calibration.RecordSample(SampleType.MissedBystander, FaceWithGazeError(41), 640, 360, out string message);
         Assert.Equal(44, settings.GazeYawThresholdDegrees);
         Assert.Equal(1.0, settings.DwellThresholdSeconds);
         Assert.False(string.IsNullOrWhiteSpace(message));
 
         for (int i = 0; i < 10; i++)
-            calibration.RecordSample(ExecutionOption.Bystander, FaceWithGazeError(90), 640, 360, out _);
+            calibration.RecordSample(SampleType.MissedBystander, FaceWithGazeError(90), 640, 360, out _);
         Assert.Equal(45, settings.GazeYawThresholdDegrees);
         Assert.Equal(0.8, settings.DwellThresholdSeconds);
     }
@@ -100,7 +100,7 @@ public class CalibrationTests
         var calibration = new GazeCalibration(settings);
         int before = calibration.SampleCount;
 
-        var sample = calibration.RecordSample(ExecutionOption.Looking, null!, 640, 360, out _);
+        var sample = calibration.RecordSample(SampleType.FalseAlarm, null!, 640, 360, out _);
 
         Assert.False(sample.WasLookingAtScreen);
         Assert.Equal(41, settings.GazeYawThresholdDegrees);
@@ -128,10 +128,10 @@ public class LearningTests
         learner.Reset();
         double before = learner.PredictProbability(LookingFace);
 
-        var threat = new GazeSample { Type = ExecutionOption.ConfirmedThreat, HeadPitch = -5, DistanceMeters = 1.0 };
-        learner.AddSample(threat, ExecutionOption.ConfirmedThreat);
+        var threat = new GazeSample { Type = SampleType.MissedBystander, HeadPitch = -5, DistanceMeters = 1.0 };
+        learner.AddSample(threat, SampleType.MissedBystander);
         Assert.False(learner.CurrentWeights.IsCustomTrained);
-        learner.AddSample(threat, ExecutionOption.ConfirmedThreat);
+        learner.AddSample(threat, SampleType.MissedBystander);
 
         var w = learner.CurrentWeights;
         Assert.True(w.IsCustomTrained);
@@ -160,8 +160,8 @@ public class LearningTests
         double LearnedFrom(TrackedFace face)
         {
             GazeCalibrator.Instance.Reset();
-            calibration.RecordSample(ExecutionOption.ConfirmedThreat, face, 640, 360, out _);
-            calibration.RecordSample(ExecutionOption.ConfirmedThreat, face, 640, 360, out _);
+            calibration.RecordSample(SampleType.MissedBystander, face, 640, 360, out _);
+            calibration.RecordSample(SampleType.MissedBystander, face, 640, 360, out _);
             return GazeCalibrator.Instance.PredictProbability(asymmetricFace);
         }
 

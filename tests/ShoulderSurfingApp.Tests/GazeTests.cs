@@ -80,7 +80,7 @@ public class GazeTests
 
         GazeEstimator.ClassifyEyeGaze(face, frame, 1f, 1f, new ShieldSettings());
 
-        Assert.Equal(ProviderErrorCode.ConfirmedScreenGazeViaEye, face.GateResult);
+        Assert.Equal(GateResult.ConfirmedScreenGazeViaEye, face.GateResult);
         Assert.True(face.IsLookingAtScreen);
         Assert.True(face.AreEyesVisible);
         Assert.InRange(face.EyeYaw, -8, 8);
@@ -94,19 +94,19 @@ public class GazeTests
 
         var noFrame = PosedFace();
         GazeEstimator.ClassifyEyeGaze(noFrame, new Mat(), 1f, 1f, settings);
-        Assert.Equal(ProviderErrorCode.FailedEyeTracking, noFrame.GateResult);
+        Assert.Equal(GateResult.FailedEyeTracking, noFrame.GateResult);
         Assert.False(noFrame.IsLookingAtScreen);
 
         var distant = PosedFace();
         distant.EstimatedDistanceMeters = 2.5;
         GazeEstimator.ClassifyEyeGaze(distant, frame, 1f, 1f, settings);
-        Assert.Equal(ProviderErrorCode.TooDistant, distant.GateResult);
+        Assert.Equal(GateResult.TooDistant, distant.GateResult);
         Assert.False(distant.IsLookingAtScreen);
 
         var tinyEyes = PosedFace(eyeSpan: 10);
         tinyEyes.EstimatedDistanceMeters = 1.0;
         GazeEstimator.ClassifyEyeGaze(tinyEyes, frame, 1f, 1f, settings);
-        Assert.Equal(ProviderErrorCode.FailedEyeTracking, tinyEyes.GateResult);
+        Assert.Equal(GateResult.FailedEyeTracking, tinyEyes.GateResult);
         Assert.Equal(0.2f, tinyEyes.EyeConfidence);
         Assert.False(tinyEyes.IsLookingAtScreen);
     }

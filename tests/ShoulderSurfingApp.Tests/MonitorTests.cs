@@ -9,20 +9,20 @@ public class MonitorTests
     public void GracePeriodCountsDownAndEnds()
     {
         var monitor = new PresenceMonitor();
-        var announced = new List<(LogSeverity State, bool Grace)>();
+        var announced = new List<(ThreatState State, bool Grace)>();
         monitor.StateChanged += (state, tracker) => { lock (announced) announced.Add((state, tracker.IsGracePeriodActive)); };
 
         monitor.StartGracePeriod(0.5);
         Assert.True(monitor.IsGracePeriodActive);
         Assert.InRange(monitor.GraceRemainingSeconds, 0.1, 0.5);
-        Assert.Equal(LogSeverity.Safe, monitor.CurrentState);
-        Assert.Equal((LogSeverity.Safe, true), announced[0]);
+        Assert.Equal(ThreatState.Safe, monitor.CurrentState);
+        Assert.Equal((ThreatState.Safe, true), announced[0]);
 
         var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (DateTime.UtcNow < deadline && !announced.Contains((LogSeverity.Safe, false)))
+        while (DateTime.UtcNow < deadline && !announced.Contains((ThreatState.Safe, false)))
             Thread.Sleep(50);
         Assert.False(monitor.IsGracePeriodActive);
-        Assert.Contains((LogSeverity.Safe, false), announced);
+        Assert.Contains((ThreatState.Safe, false), announced);
 
         monitor.StartGracePeriod(10);
         monitor.StopMonitoring();

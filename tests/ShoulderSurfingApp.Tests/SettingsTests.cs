@@ -11,10 +11,10 @@ public class SettingsTests
         var settings = new ShieldSettings
         {
             DwellThresholdSeconds = 2.3,
-            SensitivityLevel = ExecutionPriority.HighSensitivity,
-            ShieldMode = ProviderState.Speed,
+            SensitivityLevel = SensitivityLevel.High,
+            ShieldMode = ShieldMode.Speed,
             ShieldBlurOpacity = 70,
-            NotchStyle = ProviderKind.Floating,
+            NotchStyle = NotchStyle.Floating,
             GazeSensitivityDegrees = 30,
             SessionOnlySnapshots = true
         };
@@ -23,10 +23,10 @@ public class SettingsTests
         var loaded = ShieldSettings.LoadSettings();
 
         Assert.Equal(2.3, loaded.DwellThresholdSeconds);
-        Assert.Equal(ExecutionPriority.Elevated, loaded.SensitivityLevel);
-        Assert.Equal(ProviderState.Speed, loaded.ShieldMode);
+        Assert.Equal(SensitivityLevel.High, loaded.SensitivityLevel);
+        Assert.Equal(ShieldMode.Speed, loaded.ShieldMode);
         Assert.Equal(70, loaded.ShieldBlurOpacity);
-        Assert.Equal(ProviderKind.Floating, loaded.NotchStyle);
+        Assert.Equal(NotchStyle.Floating, loaded.NotchStyle);
         Assert.Equal(30, loaded.GazeSensitivityDegrees);
         Assert.True(loaded.SessionOnlySnapshots);
     }
@@ -49,16 +49,16 @@ public class SettingsTests
         var settings = new ShieldSettings
         {
             ShieldBlurOpacity = 60,
-            NotchStyle = ProviderKind.Floating,
-            ShieldMode = ProviderState.Speed2026,
+            NotchStyle = NotchStyle.Floating,
+            ShieldMode = ShieldMode.Instant,
             GazeSensitivityDegrees = 30,
             EyeYawSlackDegrees = 10
         };
 
         settings.ResetToDefaults(true);
         Assert.Equal(90, settings.ShieldBlurOpacity);
-        Assert.Equal(ProviderKind.Compact, settings.NotchStyle);
-        Assert.Equal(ProviderState.Privacy, settings.ShieldMode);
+        Assert.Equal(NotchStyle.Compact, settings.NotchStyle);
+        Assert.Equal(ShieldMode.Privacy, settings.ShieldMode);
         Assert.Equal(30, settings.GazeSensitivityDegrees);
         Assert.Equal(10, settings.EyeYawSlackDegrees);
 

@@ -115,8 +115,8 @@ public class AttentionTracker
     private string executionProviderName = StringTable.GetString69();
     public string ExecutionProviderName { get => executionProviderName; set => executionProviderName = value; }
 
-    private LogSeverity state;
-    public LogSeverity State { get => state; set => state = value; }
+    private ThreatState state;
+    public ThreatState State { get => state; set => state = value; }
 
     private bool isGracePeriodActive;
     public bool IsGracePeriodActive { get => isGracePeriodActive; set => isGracePeriodActive = value; }
@@ -139,8 +139,8 @@ public class AttentionTracker
     private double targetLookingProbability;
     public double TargetLookingProbability { get => targetLookingProbability; set => targetLookingProbability = value; }
 
-    private ProviderErrorCode targetGateResult;
-    public ProviderErrorCode TargetGateResult { get => targetGateResult; set => targetGateResult = value; }
+    private GateResult targetGateResult;
+    public GateResult TargetGateResult { get => targetGateResult; set => targetGateResult = value; }
 
     private string targetGateTag = string.Empty;
     public string TargetGateTag { get => targetGateTag; set => targetGateTag = value; }

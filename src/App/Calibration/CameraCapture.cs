@@ -17,7 +17,7 @@ namespace App.Calibration
     public class CameraCapture : IDisposable
     {
         private VideoCapture? _capture;
-        private readonly IExecutionProvider _detector;
+        private readonly IFaceDetector _detector;
         private readonly PresenceMonitor _stateMachine;
         private readonly ShieldSettings _settings;
         private readonly GazeCalibration _calibrationEngine;
@@ -99,11 +99,11 @@ namespace App.Calibration
         public static BitmapSource EmptyPlaceholderBitmap => _emptyPlaceholderBitmap;
 
         public PresenceMonitor StateMachine => _stateMachine;
-        public IExecutionProvider FaceDetector => _detector;
+        public IFaceDetector FaceDetector => _detector;
         public GazeCalibration CalibrationEngine => _calibrationEngine;
         public SnapshotStore SnapshotService => _snapshotService;
 
-        public CameraCapture(IExecutionProvider detector, PresenceMonitor stateMachine, ShieldSettings settings)
+        public CameraCapture(IFaceDetector detector, PresenceMonitor stateMachine, ShieldSettings settings)
         {
             _detector = detector;
             _stateMachine = stateMachine;
@@ -117,7 +117,7 @@ namespace App.Calibration
             _calibrationEngine.Reset();
         }
 
-        public GazeSample RunCalibration(ExecutionOption option, out string? errorMessage)
+        public GazeSample RunCalibration(SampleType option, out string? errorMessage)
         {
             TrackedFace? primaryFace = null;
             lock (_lock)
@@ -131,7 +131,7 @@ namespace App.Calibration
                     }
                     else
                     {
-                        primaryFace = LatestFaces.FirstOrDefault(f => f.ThreatLevel != LogSeverity.None) ??
+                        primaryFace = LatestFaces.FirstOrDefault(f => f.ThreatLevel != ThreatState.Safe) ??
                                       LatestFaces.FirstOrDefault(f => !f.IsPrimaryUser) ??
                                       LatestFaces.FirstOrDefault();
                     }
@@ -787,7 +787,7 @@ namespace App.Calibration
                         _isCameraBusy,
                         _cameraBusyAppName);
 
-                    if (telemetry.State == LogSeverity.True && _settings.EnableIntrusionSnapshots && !_settings.SoloTestMode)
+                    if (telemetry.State == ThreatState.Confirmed && _settings.EnableIntrusionSnapshots && !_settings.SoloTestMode)
                     {
                         var selectedThreat = telemetry.ThreatTrackId > 0
                             ? faces.FirstOrDefault(f => f.TrackId == telemetry.ThreatTrackId && f.EstimatedDistanceMeters <= _settings.MaxThreatDistanceMeters && !f.IsPrimaryUser)
@@ -925,7 +925,7 @@ namespace App.Calibration
         {
             return !face.IsPrimaryUser &&
                    face.EstimatedDistanceMeters <= _settings.MaxThreatDistanceMeters &&
-                   (face.ThreatLevel == LogSeverity.True ||
+                   (face.ThreatLevel == ThreatState.Confirmed ||
                     (face.IsLookingAtScreen &&
                      face.DwellSeconds >= _settings.ComputeDwellThreshold(face.EstimatedDistanceMeters)));
         }
@@ -933,7 +933,7 @@ namespace App.Calibration
         private bool IsImmediateRedThreat(TrackedFace face)
         {
             return !face.IsPrimaryUser &&
-                   face.ThreatLevel == LogSeverity.True &&
+                   face.ThreatLevel == ThreatState.Confirmed &&
                    face.EstimatedDistanceMeters <= _settings.MaxThreatDistanceMeters;
         }
 
@@ -964,33 +964,33 @@ namespace App.Calibration
                 else
                 {
                     double dwellThreshold = _settings.ComputeDwellThreshold(face.EstimatedDistanceMeters);
-                    if (face.ThreatLevel == LogSeverity.True && face.IsLookingAtScreen)
+                    if (face.ThreatLevel == ThreatState.Confirmed && face.IsLookingAtScreen)
                     {
                         // Intrusion / privacy breach
                         boxColor = new Scalar(68, 68, 244);
                         labelText = $"{face.GateTag} INTRUSION · {face.DwellSeconds:0.0}s · {dwellThreshold:0.0}";
                     }
-                    else if (face.ThreatLevel == LogSeverity.Pending && face.IsLookingAtScreen)
+                    else if (face.ThreatLevel == ThreatState.Staring && face.IsLookingAtScreen)
                     {
                         boxColor = new Scalar(36, 165, 245);
                         labelText = $"{face.GateTag} THREATEN · {face.DwellSeconds:0.0}s · {dwellThreshold:0.0}";
                     }
-                    else if (face.GateResult == ProviderErrorCode.MotionBlocked)
+                    else if (face.GateResult == GateResult.MotionBlocked)
                     {
                         boxColor = new Scalar(210, 140, 190); // soft purple
                         labelText = $"{face.GateTag} RAPID MOTION {face.NormalizedVelocityX * 100.0:0.0}%";
                     }
-                    else if (face.GateResult == ProviderErrorCode.GeometryRejected)
+                    else if (face.GateResult == GateResult.GeometryRejected)
                     {
                         boxColor = new Scalar(130, 125, 120); // soft gray
                         labelText = $"{face.GateTag} ARTIFACT {face.AreaRatio * 100.0:0.0}%";
                     }
-                    else if (face.GateResult == ProviderErrorCode.EyeCenterBlocked)
+                    else if (face.GateResult == GateResult.EyeCenterBlocked)
                     {
                         boxColor = new Scalar(140, 110, 235); // soft coral
                         labelText = $"{face.GateTag} UPWARD GAZE {face.EyePitch:0.0}°";
                     }
-                    else if (face.GateResult == ProviderErrorCode.TooCloseForTracking)
+                    else if (face.GateResult == GateResult.TooCloseForTracking)
                     {
                         boxColor = new Scalar(160, 160, 160);
                         labelText = face.GateTag;

@@ -6,7 +6,7 @@ using OpenCvSharp.Dnn;
 
 namespace App.Calibration
 {
-    public class FaceDetector : IExecutionProvider, IDisposable
+    public class FaceDetector : IFaceDetector, IDisposable
     {
         private InferenceSession? onnxSession;
         private FaceDetectorYN? yunetDetector;

@@ -70,7 +70,7 @@ namespace App.Calibration
                 TryLoadDefault();
         }
 
-        public GazeSample RecordSample(ExecutionOption sampleType, TrackedFace face, int frameWidth, int frameHeight, out string message)
+        public GazeSample RecordSample(SampleType sampleType, TrackedFace face, int frameWidth, int frameHeight, out string message)
         {
             lock (syncRoot)
             {
@@ -115,7 +115,7 @@ namespace App.Calibration
                 }
 
                 string adjustmentText;
-                if (sampleType == ExecutionOption.Looking)
+                if (sampleType == SampleType.FalseAlarm)
                 {
                     var adjustments = new List<string>();
                     double yawError = Math.Abs(sample.GazeErrorYaw != 0 ? sample.GazeErrorYaw : sample.CorrectedHeadYaw);
@@ -146,7 +146,7 @@ namespace App.Calibration
                     adjustmentText = string.Join(StringTable.GetString77(), adjustments);
                     message = StringTable.GetString78() + adjustmentText;
                 }
-                else if (sampleType == ExecutionOption.EyeTracking)
+                else if (sampleType == SampleType.EyeTrackingFalseAlarm)
                 {
                     var adjustments = new List<string>();
                     if (sample.EyePitch <= 2)
@@ -176,7 +176,7 @@ namespace App.Calibration
                     adjustmentText = string.Join(StringTable.GetString77(), adjustments);
                     message = StringTable.GetString85() + adjustmentText;
                 }
-                else if (sampleType == ExecutionOption.Bystander)
+                else if (sampleType == SampleType.MissedBystander)
                 {
                     var adjustments = new List<string>();
                     double yawError = Math.Abs(sample.GazeErrorYaw != 0 ? sample.GazeErrorYaw : sample.CorrectedHeadYaw);
@@ -321,7 +321,7 @@ namespace App.Calibration
 
                 var resetSample = new GazeSample
                 {
-                    Type = ExecutionOption.Looking,
+                    Type = SampleType.FalseAlarm,
                     AdjustmentDescription = StringTable.GetString102()
                 };
                 calibrationTuned?.Invoke(resetSample, LastSummary);
@@ -414,7 +414,7 @@ namespace App.Calibration
                     settings.SaveSettings();
                     SaveSamples();
                     message = LastSummary;
-                    var notice = new GazeSample { Type = ExecutionOption.Bystander, AdjustmentDescription = message };
+                    var notice = new GazeSample { Type = SampleType.MissedBystander, AdjustmentDescription = message };
                     calibrationTuned?.Invoke(notice, message);
 
                     return true;

@@ -140,11 +140,11 @@ namespace App.Calibration
         /// <summary>
         /// Adds a user correction and its left-right mirrored twin, then updates the model weights by gradient descent.
         /// </summary>
-        public void AddSample(GazeSample ev, ExecutionOption feedback)
+        public void AddSample(GazeSample ev, SampleType feedback)
         {
             if (ev == null) return;
 
-            double lbl = (feedback == ExecutionOption.ConfirmedThreat || feedback == ExecutionOption.AlertsDisabled) ? 1.0 : 0.0;
+            double lbl = (feedback == SampleType.MissedBystander || feedback == SampleType.MissedEyeGlance) ? 1.0 : 0.0;
 
             lock (_lock)
             {
@@ -155,10 +155,10 @@ namespace App.Calibration
                     Timestamp = ev.Timestamp,
                     NormalizedX = ev.NormalizedX,
                     DistanceMeters = ev.DistanceMeters,
-                    HeadYaw = feedback == ExecutionOption.FalseAlarm ? 0.0 : ev.HeadYaw,
+                    HeadYaw = feedback == SampleType.FalseAlarm ? 0.0 : ev.HeadYaw,
                     HeadPitch = ev.HeadPitch,
                     FacialAsymmetryIndex = ev.FacialAsymmetryIndex,
-                    CorrectedHeadYaw = feedback == ExecutionOption.FalseAlarm ? 0.0 : ev.CorrectedHeadYaw,
+                    CorrectedHeadYaw = feedback == SampleType.FalseAlarm ? 0.0 : ev.CorrectedHeadYaw,
                     EyeYaw = ev.EyeYaw,
                     EyePitch = ev.EyePitch,
                     EyeConfidence = ev.EyeConfidence,
@@ -167,7 +167,7 @@ namespace App.Calibration
                     TotalGazeYaw = ev.TotalGazeYaw,
                     TotalGazePitch = ev.TotalGazePitch,
                     ScreenTargetYaw = ev.ScreenTargetYaw,
-                    GazeErrorYaw = feedback == ExecutionOption.FalseAlarm ? 0.0 : ev.GazeErrorYaw
+                    GazeErrorYaw = feedback == SampleType.FalseAlarm ? 0.0 : ev.GazeErrorYaw
                 };
 
                 var feat = ExtractSampleFeatures(s1);

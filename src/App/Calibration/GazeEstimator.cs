@@ -351,7 +351,7 @@ namespace App.Calibration
             {
                 face.EyeConfidence = 0.0f;
                 face.AreEyesVisible = false;
-                face.GateResult = ProviderErrorCode.FailedEyeTracking;
+                face.GateResult = GateResult.FailedEyeTracking;
                 face.GateTag = "FALLBACK_NO_CROP";
                 face.IsLookingAtScreen = false;
                 return;
@@ -364,7 +364,7 @@ namespace App.Calibration
                 {
                     face.EyeConfidence = 0.0f;
                     face.AreEyesVisible = false;
-                    face.GateResult = ProviderErrorCode.TooDistant;
+                    face.GateResult = GateResult.TooDistant;
                     face.GateTag = $"DISTANT_BLUR ({face.EstimatedDistanceMeters:F2}m > {config.MaxThreatDistanceMeters:F2}m)";
                     face.IsLookingAtScreen = false;
                     return;
@@ -384,7 +384,7 @@ namespace App.Calibration
                 {
                     face.EyeConfidence = 0.2f;
                     face.AreEyesVisible = false;
-                    face.GateResult = ProviderErrorCode.FailedEyeTracking;
+                    face.GateResult = GateResult.FailedEyeTracking;
                     face.GateTag = $"{StringTable.GetString216()}{interocularDist:F0}{StringTable.GetString217()}";
                     face.IsLookingAtScreen = false;
                     return;
@@ -505,7 +505,7 @@ namespace App.Calibration
                             if (face.Pitch < config.EyePitchPhoneThreshold)
                             {
                                 face.IsLookingAtScreen = false;
-                                face.GateResult = ProviderErrorCode.PhoneTilt;
+                                face.GateResult = GateResult.PhoneTilt;
                                 face.GateTag = $"{StringTable.GetString219()}{face.Pitch:F1}{StringTable.GetString220()}";
                                 return;
                             }
@@ -513,7 +513,7 @@ namespace App.Calibration
                             if (!face.IsPrimaryUser && !config.SoloTestMode)
                             {
                                 face.IsLookingAtScreen = false;
-                                face.GateResult = ProviderErrorCode.FailedEyeTracking;
+                                face.GateResult = GateResult.FailedEyeTracking;
                                 face.GateTag = StringTable.GetString221();
                                 return;
                             }
@@ -523,7 +523,7 @@ namespace App.Calibration
 
                             bool cropHeadFacingOk = face.IsHeadFacingDisplay || Math.Abs(face.GazeErrorYaw) <= lenientMaxYaw2;
                             face.IsLookingAtScreen = cropHeadFacingOk && face.Pitch >= config.EyePitchPhoneThreshold;
-                            face.GateResult = face.IsLookingAtScreen ? ProviderErrorCode.ConfirmedScreenGazeViaHead : ProviderErrorCode.FailedEyeTracking;
+                            face.GateResult = face.IsLookingAtScreen ? GateResult.ConfirmedScreenGazeViaHead : GateResult.FailedEyeTracking;
                             face.GateTag = face.IsLookingAtScreen
                                 ? $"{StringTable.GetString223()}{face.LookingProbability * 100.0:F0}%)"
                                 : "CACHE_MISS_BLOCK";
@@ -597,56 +597,56 @@ namespace App.Calibration
                     face.AreEyesVisible = true;
 
                     var level = config.SensitivityLevel;
-                    if (level == ExecutionPriority.Level2_Test)
+                    if (level == SensitivityLevel.Standard)
                     {
                         if (physicsEyePitch < config.EyePitchPhoneThreshold || (face.Pitch < -35.0 && physicsEyePitch < -10.0))
                         {
-                            face.GateResult = ProviderErrorCode.PhoneTilt;
+                            face.GateResult = GateResult.PhoneTilt;
                             face.GateTag = $"PHONE_TILT (Pitch: {physicsEyePitch:F1}°)";
                             face.IsLookingAtScreen = false;
                         }
                         else if (isHeadPoseStrictlyWithinCone)
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"TEST_CONFIRMED_HEAD (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else if (eyeChecksPassed)
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"TEST_CONFIRMED_EYE (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else if (face.LookingProbability >= 0.45)
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"TEST_CONFIRMED_PROB (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else
                         {
-                            face.GateResult = ProviderErrorCode.GazeRejected;
+                            face.GateResult = GateResult.GazeRejected;
                             face.GateTag = $"TEST_FAILED_HEAD (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = false;
                         }
                     }
-                    else if (level == ExecutionPriority.Level1_Low)
+                    else if (level == SensitivityLevel.Low)
                     {
                         if (physicsEyePitch < config.EyePitchPhoneThreshold)
                         {
-                            face.GateResult = ProviderErrorCode.PhoneTilt;
+                            face.GateResult = GateResult.PhoneTilt;
                             face.GateTag = $"L1_PHONE_PITCH_BLOCK (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = false;
                         }
                         else if (face.LookingProbability >= 0.80 || (isWithinYawCone && isWithinPitchBounds && !hasStrabismusOrWeakTrajectory && eyeChecksPassed))
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"L1_PASS_HEAD (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else
                         {
-                            face.GateResult = ProviderErrorCode.GazeRejected;
+                            face.GateResult = GateResult.GazeRejected;
                             face.GateTag = $"L1_FAIL_HEAD_LOW_PROB (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = false;
                         }
@@ -660,31 +660,31 @@ namespace App.Calibration
 
                         if (physicsEyePitch < config.EyePitchPhoneThreshold)
                         {
-                            face.GateResult = ProviderErrorCode.PhoneTilt;
+                            face.GateResult = GateResult.PhoneTilt;
                             face.GateTag = $"L3_PHONE_BLOCK (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = false;
                         }
                         else if (isHeadPoseStrictlyWithinCone && !isStrongOrbitalVecInL3 && !hasStrabismusOrWeakTrajectory)
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"L3_PASS_HEAD (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else if (eyeChecksPassed && isWithinPitchBounds && isWithinYawCone)
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"L3_PASS_EYE (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else if ((isWithinYawCone && isWithinPitchBounds && !hasStrabismusOrWeakTrajectory) || face.LookingProbability >= 0.5)
                         {
-                            face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaEye;
+                            face.GateResult = GateResult.ConfirmedScreenGazeViaEye;
                             face.GateTag = $"L3_PASS_HEAD (Prob: {face.LookingProbability * 100.0:F0}%)";
                             face.IsLookingAtScreen = true;
                         }
                         else
                         {
-                            face.GateResult = ProviderErrorCode.GazeRejected;
+                            face.GateResult = GateResult.GazeRejected;
                             face.GateTag = hasStrabismusOrWeakTrajectory
                                 ? $"L3_FAIL_MERGED (Asym/Wide: {face.CorrectedYaw:F1}° Prob: {face.LookingProbability * 100.0:F0}%)"
                                 : $"L3_FAIL_WIDE_MISS (Prob: {face.LookingProbability * 100.0:F0}%)";
@@ -708,7 +708,7 @@ namespace App.Calibration
             catch
             {
                 face.EyeConfidence = 0.2f;
-                face.GateResult = ProviderErrorCode.ConfirmedScreenGazeViaHead;
+                face.GateResult = GateResult.ConfirmedScreenGazeViaHead;
                 face.GateTag = "FALLBACK_EXCEPTION";
                 face.IsLookingAtScreen = face.IsHeadFacingDisplay;
             }
@@ -797,8 +797,8 @@ namespace App.Calibration
                 int pupilY_scaled = (int)(nativePupilY * scaleY);
 
                 Scalar dotColor = face.GateResult switch {
-                    ProviderErrorCode.ConfirmedScreenGazeViaEye => new Scalar(94, 197, 34),
-                    ProviderErrorCode.PhoneTilt => new Scalar(230, 80, 80),
+                    GateResult.ConfirmedScreenGazeViaEye => new Scalar(94, 197, 34),
+                    GateResult.PhoneTilt => new Scalar(230, 80, 80),
                     _ => new Scalar(36, 165, 245)
                 };
 

@@ -9,7 +9,7 @@ public class GazeSample
 {
     public string Id { get; set; } = Guid.NewGuid().ToString(StringTable.GetString62()).Substring(0, 8);
     public DateTime Timestamp { get; set; } = DateTime.UtcNow;
-    public ExecutionOption Type { get; set; }
+    public SampleType Type { get; set; }
     public double NormalizedX { get; set; }
     public double DistanceMeters { get; set; }
     public double HeadYaw { get; set; }
@@ -26,7 +26,7 @@ public class GazeSample
     public double ScreenTargetYaw { get; set; }
     public double GazeErrorYaw { get; set; }
     public string ScreenRelativeEyeDirection { get; set; } = string.Empty;
-    public ProviderErrorCode GateResult { get; set; }
+    public GateResult GateResult { get; set; }
     public string GateTag { get; set; } = string.Empty;
     public bool WasLookingAtScreen { get; set; }
     public double DwellSeconds { get; set; }

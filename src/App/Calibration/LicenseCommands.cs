@@ -34,9 +34,9 @@ namespace App.Calibration
             RunOnUi(ShowShield);
         }
 
-        private void OnStateChanged(LogSeverity state, AttentionTracker tracker)
+        private void OnStateChanged(ThreatState state, AttentionTracker tracker)
         {
-            if (state == LogSeverity.Safe && !_settings.ClickToUnblur)
+            if (state == ThreatState.Safe && !_settings.ClickToUnblur)
             {
                 RunOnUi(HideShield);
             }

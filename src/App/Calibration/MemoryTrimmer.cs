@@ -27,9 +27,9 @@ namespace App.Calibration
             }
         }
 
-        public static void TrimWorkingSetThrottled(LogSeverity severity)
+        public static void TrimWorkingSetThrottled(ThreatState severity)
         {
-            if (severity != LogSeverity.Info) {
+            if (severity != ThreatState.Safe) {
                 return;
             }
 

@@ -21,11 +21,11 @@ public class PresenceMonitor {
     private readonly object _threadLock = new(); // Thread-safety lock
 
     private DateTime _gracePeriodEnd = DateTime.MinValue;
-    private LogSeverity _currentState = LogSeverity.Safe;
+    private ThreatState _currentState = ThreatState.Safe;
     private System.Threading.Timer? _graceTimer;
     private Func<bool>? _alertGuard;
 
-    public event Action<LogSeverity, AttentionTracker>? StateChanged;
+    public event Action<ThreatState, AttentionTracker>? StateChanged;
     public event Action<AttentionTracker>? ThreatConfirmed;
     public event Action<double>? GraceCountdownTick;
 
@@ -41,7 +41,7 @@ public class PresenceMonitor {
     public bool IsGracePeriodActive => DateTime.UtcNow < _gracePeriodEnd;
 
     /// <summary>Current threat state.</summary>
-    public LogSeverity CurrentState => _currentState;
+    public ThreatState CurrentState => _currentState;
 
     /// <summary>Last face selected as the primary user.</summary>
     public global::App.Calibration.TrackedFace? LastPrimaryFace { get; private set; }
@@ -111,7 +111,7 @@ public class PresenceMonitor {
                 result.IsGracePeriodActive = true;
                 result.GraceRemainingSeconds = Math.Max(0, Math.Round((_gracePeriodEnd - now).TotalSeconds, 1));
                 ResetDwellTimes();
-                SetState(LogSeverity.Safe, result);
+                SetState(ThreatState.Safe, result);
                 WalkAwayGuard?.Update(detectedFaces, null, result, now);
                 return result;
             }
@@ -123,7 +123,7 @@ public class PresenceMonitor {
             if (detectedFaces.Count == 0) {
                 CleanupTracks(now, 3);
                 ResetDwellTimes();
-                SetState(LogSeverity.Safe, result);
+                SetState(ThreatState.Safe, result);
                 WalkAwayGuard?.Update(detectedFaces, null, result, now);
                 return result;
             }
@@ -186,9 +186,9 @@ public class PresenceMonitor {
 
                 primaryFace.IsPrimaryUser = true;
                 LastPrimaryFace = primaryFace; // Cache last primary target bounds
-                primaryFace.GateResult = ProviderErrorCode.PooledPrimary;
+                primaryFace.GateResult = GateResult.PooledPrimary;
                 primaryFace.GateTag = StringTable.GetString274();
-                primaryFace.ThreatLevel = LogSeverity.Safe; // The primary user is never a threat
+                primaryFace.ThreatLevel = ThreatState.Safe; // The primary user is never a threat
                 primaryFace.DwellSeconds = 0;
                 primaryFace.IsLookingAtScreen = false;
 
@@ -284,7 +284,7 @@ public class PresenceMonitor {
                     tooSmallCount++;
                 }
                 if (bystander.IsTooSmall) {
-                    bystander.GateResult = ProviderErrorCode.TooSmallTooFar;
+                    bystander.GateResult = GateResult.TooSmallTooFar;
                     bystander.GateTag = bystander.EstimatedDistanceMeters > engine.MaxThreatDistanceMeters 
                                         ? StringTable.GetString214() + bystander.EstimatedDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString216() + engine.MaxThreatDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString217()
                                         : StringTable.GetString275();
@@ -298,14 +298,14 @@ public class PresenceMonitor {
                                                GazeEstimator.IsGazeOnScreen(bystander, frameWidth, frameHeight, engine);
                 
                 if (isKeyboardDown && !isPhosphorescenceRescue) {
-                    bystander.GateResult = ProviderErrorCode.PhoneKeyboardDown;
+                    bystander.GateResult = GateResult.PhoneKeyboardDown;
                     bystander.GateTag = StringTable.GetString276() + bystander.Pitch.ToString(StringTable.GetString14()) + StringTable.GetString222();
                     bystander.IsLookingAtScreen = false;
                     continue;
                 }
                 
                 if (!bystander.HasValidFaceStructure) {
-                    bystander.GateResult = ProviderErrorCode.PhoneSmallFace;
+                    bystander.GateResult = GateResult.PhoneSmallFace;
                     bystander.GateTag = StringTable.GetString277();
                     bystander.IsLookingAtScreen = false;
                     continue;
@@ -359,14 +359,14 @@ public class PresenceMonitor {
                 // Stage 1.6: Reject fast-moving bystanders (Motion Blur)
                 if (bystander.IsInTransit) {
                     inTransitCount++;
-                    bystander.GateResult = ProviderErrorCode.SpatialInTransit;
+                    bystander.GateResult = GateResult.SpatialInTransit;
                     bystander.GateTag = StringTable.GetString278();
                     bystander.IsLookingAtScreen = false;
                     continue;
                 }
                 
                 if (bystander.IsTooSmall) {
-                    bystander.GateResult = ProviderErrorCode.TooSmallTooFar;
+                    bystander.GateResult = GateResult.TooSmallTooFar;
                     bystander.GateTag = bystander.EstimatedDistanceMeters > engine.MaxThreatDistanceMeters 
                                         ? StringTable.GetString214() + bystander.EstimatedDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString216() + engine.MaxThreatDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString279()
                                         : StringTable.GetString275();
@@ -408,7 +408,7 @@ public class PresenceMonitor {
                         trackForNative?.CacheEyeResult(bystander, bystander.SmoothedCorrectedYaw, bystander.SmoothedPitch, now);
                     }
                 } else {
-                    bystander.GateResult = ProviderErrorCode.GazeOutside;
+                    bystander.GateResult = GateResult.GazeOutside;
                     bystander.GateTag = StringTable.GetString280() + bystander.SmoothedCorrectedYaw.ToString(StringTable.GetString250()) + StringTable.GetString222();
                     bystander.IsLookingAtScreen = false;
                 }
@@ -438,11 +438,11 @@ public class PresenceMonitor {
                         double effectiveThreshold = engine.ComputeDwellThreshold(bystander.EstimatedDistanceMeters);
 
                         if (elapsed >= effectiveThreshold) {
-                            track.ThreatLevel = LogSeverity.Confirmed;
+                            track.ThreatLevel = ThreatState.Confirmed;
                         } else if (elapsed >= (0.5 * effectiveThreshold)) {
-                            track.ThreatLevel = LogSeverity.Staring;
+                            track.ThreatLevel = ThreatState.Staring;
                         } else {
-                            track.ThreatLevel = LogSeverity.Safe;
+                            track.ThreatLevel = ThreatState.Safe;
                         }
                         bystander.ThreatLevel = track.ThreatLevel;
 
@@ -456,19 +456,19 @@ public class PresenceMonitor {
                         if (track.dwellStopwatch.IsRunning) track.dwellStopwatch.Stop();
 
                         // Reset instantly when the gaze is outside or looking probability is low; otherwise decay slowly.
-                        bool instantGazeReset = (bystander.GateResult == ProviderErrorCode.GazeOutside || bystander.LookingProbability < 0.35);
+                        bool instantGazeReset = (bystander.GateResult == GateResult.GazeOutside || bystander.LookingProbability < 0.35);
                         
-                        if (bystander.IsInTransit || bystander.IsTooSmall || bystander.GateResult == ProviderErrorCode.PhoneKeyboardDown || instantGazeReset || track.ConsecutiveMissFrames >= 2) {
+                        if (bystander.IsInTransit || bystander.IsTooSmall || bystander.GateResult == GateResult.PhoneKeyboardDown || instantGazeReset || track.ConsecutiveMissFrames >= 2) {
                             track.dwellStopwatch.Reset();
                             track.DwellSeconds = 0;
                             bystander.DwellSeconds = 0;
-                            track.ThreatLevel = LogSeverity.Safe;
-                            bystander.ThreatLevel = LogSeverity.Safe;
+                            track.ThreatLevel = ThreatState.Safe;
+                            bystander.ThreatLevel = ThreatState.Safe;
                         } else {
                             // Smooth decay of 0.2s per frame under temporary blur/miss
                             bystander.DwellSeconds = Math.Max(0, track.DwellSeconds - 0.2);
                             track.DwellSeconds = bystander.DwellSeconds;
-                            bystander.ThreatLevel = LogSeverity.Safe;
+                            bystander.ThreatLevel = ThreatState.Safe;
                         }
                     }
                 }
@@ -555,11 +555,11 @@ public class PresenceMonitor {
 
             // Final Threat State transition with distance-sensitive threshold gating
             if (screenAlertAllowed && targetWithinThreatDistance && maxDwell >= effectiveDwellThreshold) {
-                SetState(LogSeverity.Confirmed, result);
+                SetState(ThreatState.Confirmed, result);
             } else if (screenAlertAllowed && targetWithinThreatDistance && maxDwell >= (0.5 * effectiveDwellThreshold)) {
-                SetState(LogSeverity.Staring, result);
+                SetState(ThreatState.Staring, result);
             } else {
-                SetState(LogSeverity.Safe, result);
+                SetState(ThreatState.Safe, result);
             }
 
             CleanupTracks(now, 6);
@@ -686,7 +686,7 @@ public class PresenceMonitor {
         foreach (var track in _activeTracks) {
             track.dwellStopwatch.Reset();
             track.DwellSeconds = 0;
-            track.ThreatLevel = LogSeverity.Safe;
+            track.ThreatLevel = ThreatState.Safe;
             track.ConsecutiveMissFrames = 0;
             track.ConsecutiveLookFrames = 0;
             track.HasCachedEyeResult = false;
@@ -698,14 +698,14 @@ public class PresenceMonitor {
         lock (_threadLock) {
             _gracePeriodEnd = DateTime.UtcNow.AddSeconds(seconds);
             ResetDwellTimes();
-            _currentState = LogSeverity.Safe;
+            _currentState = ThreatState.Safe;
             var tick = new AttentionTracker {
-                State = LogSeverity.Safe,
+                State = ThreatState.Safe,
                 IsGracePeriodActive = true,
                 GraceRemainingSeconds = seconds,
                 ActiveDwellSeconds = 0
             };
-            StateChanged?.Invoke(LogSeverity.Safe, tick);
+            StateChanged?.Invoke(ThreatState.Safe, tick);
             GraceCountdownTick?.Invoke(seconds);
 
             _graceTimer?.Dispose();
@@ -733,12 +733,12 @@ public class PresenceMonitor {
         } else {
             GraceCountdownTick?.Invoke(0);
             var tick = new AttentionTracker {
-                State = LogSeverity.Safe,
+                State = ThreatState.Safe,
                 IsGracePeriodActive = false,
                 GraceRemainingSeconds = 0,
                 ActiveDwellSeconds = 0
             };
-            StateChanged?.Invoke(LogSeverity.Safe, tick);
+            StateChanged?.Invoke(ThreatState.Safe, tick);
         }
     }
 
@@ -751,14 +751,14 @@ public class PresenceMonitor {
             _activeTracks.Clear();
             _currentPrimaryTrackId = -1;
             _gracePeriodEnd = DateTime.MinValue;
-            _currentState = LogSeverity.Safe;
+            _currentState = ThreatState.Safe;
             var tick = new AttentionTracker {
-                State = LogSeverity.Safe,
+                State = ThreatState.Safe,
                 IsGracePeriodActive = false,
                 GraceRemainingSeconds = 0,
                 ActiveDwellSeconds = 0
             };
-            StateChanged?.Invoke(LogSeverity.Safe, tick);
+            StateChanged?.Invoke(ThreatState.Safe, tick);
             GraceCountdownTick?.Invoke(0);
         }
     }
@@ -806,13 +806,13 @@ public class PresenceMonitor {
     }
 
     /// <summary>Fire UI state changed action if state transitioned.</summary>
-    private void SetState(LogSeverity newState, AttentionTracker result) {
+    private void SetState(ThreatState newState, AttentionTracker result) {
         result.State = newState;
         bool changed = _currentState != newState;
         _currentState = newState;
         if (changed) {
             StateChanged?.Invoke(newState, result);
-            if (newState == LogSeverity.Confirmed) {
+            if (newState == ThreatState.Confirmed) {
                 ThreatConfirmed?.Invoke(result);
             }
         }
@@ -837,7 +837,7 @@ public class PresenceMonitor {
         public double DwellSeconds { get; set; }
         public int ConsecutiveMissFrames { get; set; }
         public int ConsecutiveLookFrames { get; set; }
-        public LogSeverity ThreatLevel { get; set; }
+        public ThreatState ThreatLevel { get; set; }
 
         // Eye verification temporal cache
         public DateTime LastEyeVerificationTime { get; set; } = DateTime.MinValue;
@@ -845,7 +845,7 @@ public class PresenceMonitor {
         public double LastEyeCheckPitch { get; set; }
         public bool HasCachedEyeResult { get; set; }
         public bool CachedIsLookingAtScreen { get; set; }
-        public ProviderErrorCode CachedGateResult { get; set; }
+        public GateResult CachedGateResult { get; set; }
         public string CachedGateTag { get; set; } = string.Empty;
         public double CachedEyeYaw { get; set; }
         public double CachedEyePitch { get; set; }

@@ -11,8 +11,8 @@ namespace App.Calibration
         private static readonly string settingsFilePath = System.IO.Path.Combine(settingsDirectory, StringTable.GetString54());
         private double dwellThresholdSeconds = 1.2;
         private bool autoDwellTime = true;
-        private ExecutionPriority sensitivityLevel = ExecutionPriority.Active;
-        private ProviderState shieldMode;
+        private SensitivityLevel sensitivityLevel = SensitivityLevel.Standard;
+        private ShieldMode shieldMode;
         private bool clickToUnblur = true;
         private int shieldBlurOpacity = 90;
         private bool developerTestMode;
@@ -49,7 +49,7 @@ namespace App.Calibration
         private double targetFps = 2.5;
         private string notchDockEdge = StringTable.GetString52();
         private double notchOffsetRatio = 0.5;
-        private ProviderKind notchStyle;
+        private NotchStyle notchStyle;
         private double notchCustomX = -1.0;
         private int calibrationSamplesCount = 36;
         private string lastCalibrationSummary = StringTable.GetString53();
@@ -72,7 +72,7 @@ namespace App.Calibration
             set => this.autoDwellTime = value;
         }
 
-        public ExecutionPriority SensitivityLevel
+        public SensitivityLevel SensitivityLevel
         {
             get => this.sensitivityLevel;
             set => this.sensitivityLevel = value;
@@ -103,7 +103,7 @@ namespace App.Calibration
             }
         }
 
-        public ProviderState ShieldMode
+        public ShieldMode ShieldMode
         {
             get => this.shieldMode;
             set => this.shieldMode = value;
@@ -335,7 +335,7 @@ namespace App.Calibration
             set => this.notchOffsetRatio = value;
         }
 
-        public ProviderKind NotchStyle
+        public NotchStyle NotchStyle
         {
             get => this.notchStyle;
             set => this.notchStyle = value;
@@ -413,11 +413,11 @@ namespace App.Calibration
         public void ResetToDefaults(bool keepCalibration = true)
         {
             this.DwellThresholdSeconds = 1.2;
-            this.SensitivityLevel = ExecutionPriority.Active;
-            this.ShieldMode = ProviderState.SolidMask;
+            this.SensitivityLevel = SensitivityLevel.Standard;
+            this.ShieldMode = ShieldMode.Privacy;
             this.ClickToUnblur = true;
             this.TargetFps = 2.5;
-            this.NotchStyle = ProviderKind.NativePill;
+            this.NotchStyle = NotchStyle.Compact;
             this.EnableIntrusionSnapshots = true;
             this.SessionOnlySnapshots = false;
             this.MaxIntrusionSnapshots = 50;

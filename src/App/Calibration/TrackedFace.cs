@@ -45,14 +45,14 @@ public class TrackedFace : IDisposable
     public string ScreenRelativeEyeDirection { get; set; } = string.Empty;
     public Rect NativeEyeCropRect { get; set; }
     public Mat? EyeCropThumbnail { get; set; }
-    public ProviderErrorCode GateResult { get; set; }
+    public GateResult GateResult { get; set; }
     public string GateTag { get; set; } = string.Empty;
     public double EstimatedDistanceMeters { get; set; } = 1.5;
     public double DynamicMaxYaw { get; set; } = 22.0;
     public double DynamicMinPitch { get; set; } = -28.0;
     public double DynamicMaxPitch { get; set; } = 15.0;
     public double DwellSeconds { get; set; }
-    public LogSeverity ThreatLevel { get; set; }
+    public ThreatState ThreatLevel { get; set; }
     public bool IsLookingAtScreen { get; set; }
     public double LookingProbability { get; set; }
     public bool IsModelEstimated { get; set; } = true;

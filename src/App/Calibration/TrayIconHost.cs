@@ -130,7 +130,7 @@ public class TrayIconHost : IDisposable
         _notifyActive = Shell_NotifyIcon(NimAdd, ref _notifyData);
     }
 
-    private void OnStateChanged(LogSeverity state, AttentionTracker snapshot)
+    private void OnStateChanged(ThreatState state, AttentionTracker snapshot)
     {
         if (!_notifyActive)
         {
@@ -142,15 +142,15 @@ public class TrayIconHost : IDisposable
 
         switch (state)
         {
-            case LogSeverity.Normal:
+            case ThreatState.Safe:
                 icon = _iconGreen;
                 tooltip = snapshot.IsGracePeriodActive ? "ShoulderSurfing: grace period" : TooltipIdle;
                 break;
-            case LogSeverity.MonitoringDwell:
+            case ThreatState.Staring:
                 icon = _iconAmber;
                 tooltip = $"ShoulderSurfing: monitoring ({snapshot.ActiveDwellSeconds:F1}s)";
                 break;
-            case LogSeverity.Triggered:
+            case ThreatState.Confirmed:
                 icon = _iconRed;
                 tooltip = "ShoulderSurfing: blocking active — double-click tray to show UI";
                 break;
