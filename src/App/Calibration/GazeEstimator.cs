@@ -342,7 +342,7 @@ namespace App.Calibration
             face.IsLookingAtScreen = withinCone || face.LookingProbability >= 0.7;
         }
 
-        public static void ClassifyEyeGaze(TrackedFace face, Mat frame, float width, float height, ShieldSettings config)
+        public static void ClassifyEyeGaze(TrackedFace face, Mat frame, float scaleX, float scaleY, ShieldSettings config)
         {
             if (face == null) return;
             face.EyeVerificationTriggered = true;
@@ -370,10 +370,10 @@ namespace App.Calibration
                     return;
                 }
 
-                float eyeLX = face.Landmarks[0].X * width;
-                float eyeLY = face.Landmarks[0].Y * height;
-                float eyeRX = face.Landmarks[1].X * width;
-                float eyeRY = face.Landmarks[1].Y * height;
+                float eyeLX = face.Landmarks[0].X * scaleX;
+                float eyeLY = face.Landmarks[0].Y * scaleY;
+                float eyeRX = face.Landmarks[1].X * scaleX;
+                float eyeRY = face.Landmarks[1].Y * scaleY;
 
                 // Geometric verification using the Euclidean interocular distance
                 float interocularDist = (float)Math.Sqrt(Math.Pow(eyeRX - eyeLX, 2) + Math.Pow(eyeRY - eyeLY, 2));

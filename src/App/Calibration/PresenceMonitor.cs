@@ -13,8 +13,8 @@ namespace App.Calibration;
 /// A grace period can be started during which no alerts are raised.
 /// </summary>
 public class PresenceMonitor {
-    private readonly List<TrackedFace> _activeTracks = new();
-    private readonly HashSet<TrackedFace> _overlappingTracksBuffer = new(); // Zero-GC per-frame reuse collection
+    private readonly List<FaceTrack> _activeTracks = new();
+    private readonly HashSet<FaceTrack> _overlappingTracksBuffer = new(); // Zero-GC per-frame reuse collection
     private int _nextTrackId = 1;
     private int _currentPrimaryTrackId = -1;
     private DateTime _lastPrimarySwitchTime = DateTime.MinValue;
@@ -44,7 +44,7 @@ public class PresenceMonitor {
     public ThreatState CurrentState => _currentState;
 
     /// <summary>Last face selected as the primary user.</summary>
-    public global::App.Calibration.TrackedFace? LastPrimaryFace { get; private set; }
+    public TrackedFace? LastPrimaryFace { get; private set; }
 
     /// <summary>Walk-away guard, present while enabled in the settings.</summary>
     public WalkAwayDetector? WalkAwayGuard { get; private set; }
@@ -61,11 +61,11 @@ public class PresenceMonitor {
     /// computes gaze dwell states and honours the grace period.
     /// </summary>
     public AttentionTracker EvaluateFrame(
-        List<global::App.Calibration.TrackedFace> detectedFaces,
+        List<TrackedFace> detectedFaces,
         Mat inputFrame,
-        float focalLength,
-        float pointOffsetDist,
-        ShieldSettings engine,
+        float scaleX,
+        float scaleY,
+        ShieldSettings settings,
         int frameWidth,
         int frameHeight,
         double frameProcessingMs,
@@ -76,32 +76,32 @@ public class PresenceMonitor {
         string cameraAppName = "") {
         lock (_threadLock) {
             var result = new AttentionTracker {
-                 SoloTestModeActive = engine.SoloTestMode,
+                 SoloTestModeActive = settings.SoloTestMode,
                  FrameProcessingMs = frameProcessingMs,
                  CaptureMs = captureMs,
                  Fps = fps,
                  IsCameraBusy = cameraBusy,
                  CameraBusyAppName = cameraAppName,
                  TotalFacesDetected = detectedFaces.Count,
-                 DwellThresholdSeconds = engine.DwellThresholdSeconds,
+                 DwellThresholdSeconds = settings.DwellThresholdSeconds,
                  ExecutionProviderName = providerName,
-                 GazeSensitivityDegrees = engine.GazeSensitivityDegrees,
-                 GazeYawThresholdDegrees = engine.GazeYawThresholdDegrees,
-                 GazePitchThresholdDegrees = engine.GazePitchThresholdDegrees,
-                 CameraHFOV = engine.CameraHFOV,
-                 MaxStationarySpeedThreshold = engine.MaxStationarySpeedThreshold,
-                 MinBystanderAreaRatio = engine.MinBystanderAreaRatio,
-                 AutoCalibrateScreenCone = engine.AutoCalibrateScreenCone,
-                 ScreenWidthMm = engine.ScreenWidthMm,
-                 ScreenHeightMm = engine.ScreenHeightMm,
-                 ScreenDiagonalInches = engine.ScreenDiagonalInches,
-                 ShowEyeCropThumbnail = engine.ShowEyeCropThumbnail
+                 GazeSensitivityDegrees = settings.GazeSensitivityDegrees,
+                 GazeYawThresholdDegrees = settings.GazeYawThresholdDegrees,
+                 GazePitchThresholdDegrees = settings.GazePitchThresholdDegrees,
+                 CameraHFOV = settings.CameraHFOV,
+                 MaxStationarySpeedThreshold = settings.MaxStationarySpeedThreshold,
+                 MinBystanderAreaRatio = settings.MinBystanderAreaRatio,
+                 AutoCalibrateScreenCone = settings.AutoCalibrateScreenCone,
+                 ScreenWidthMm = settings.ScreenWidthMm,
+                 ScreenHeightMm = settings.ScreenHeightMm,
+                 ScreenDiagonalInches = settings.ScreenDiagonalInches,
+                 ShowEyeCropThumbnail = settings.ShowEyeCropThumbnail
              };
             var now = DateTime.UtcNow;
 
             // Initialize Walk-Away Guard engine
-            if (engine.EnableWalkAwayGuard) {
-                WalkAwayGuard ??= new WalkAwayDetector(engine);
+            if (settings.EnableWalkAwayGuard) {
+                WalkAwayGuard ??= new WalkAwayDetector(settings);
             } else {
                 WalkAwayGuard = null;
             }
@@ -129,13 +129,13 @@ public class PresenceMonitor {
             }
 
             // Phase 1: Match faces to tracks and update their kinematics
-            UpdateTracks(detectedFaces, engine, frameWidth, frameHeight, now);
+            UpdateTracks(detectedFaces, settings, frameWidth, frameHeight, now);
 
             // Phase 2: Structured temporal single-primary evaluation locking
-            global::App.Calibration.TrackedFace? primaryFace = null;
-            var bystanderFaces = new List<global::App.Calibration.TrackedFace>();
+            TrackedFace? primaryFace = null;
+            var bystanderFaces = new List<TrackedFace>();
 
-            if (engine.SoloTestMode) {
+            if (settings.SoloTestMode) {
                 // In Solo Test Mode every face is treated as a bystander.
                 _currentPrimaryTrackId = -1; 
                 if (detectedFaces.Count > 0) {
@@ -148,12 +148,12 @@ public class PresenceMonitor {
             } else {
                 foreach (var face in detectedFaces) {
                     if (face.EstimatedDistanceMeters <= 0.01) {
-                        face.EstimatedDistanceMeters = GazeEstimator.EstimateViewingDistance(face, frameWidth, frameHeight, engine.CameraHFOV);
+                        face.EstimatedDistanceMeters = GazeEstimator.EstimateViewingDistance(face, frameWidth, frameHeight, settings.CameraHFOV);
                     }
                 }
 
-                var frontAreaFace = detectedFaces.OrderByDescending(f => EvaluatePrimaryScore(f, engine, frameWidth, frameHeight)).First();
-                global::App.Calibration.TrackedFace? persistedFace = null;
+                var frontAreaFace = detectedFaces.OrderByDescending(f => EvaluatePrimaryScore(f, settings, frameWidth, frameHeight)).First();
+                TrackedFace? persistedFace = null;
 
                 // Hysteresis: keep the recently chosen primary track unless the new front face is clearly closer.
                 if (_currentPrimaryTrackId > 0) {
@@ -193,7 +193,7 @@ public class PresenceMonitor {
                 primaryFace.IsLookingAtScreen = false;
 
                 // Calculate 3D world metric geometry vector and raycast intersection to screen viewport
-                var target = GazeEstimator.ProjectGazeToScreen(primaryFace, frameWidth, frameHeight, engine, false);
+                var target = GazeEstimator.ProjectGazeToScreen(primaryFace, frameWidth, frameHeight, settings, false);
                 primaryFace.HeadX_Mm = target.OriginX;
                 primaryFace.HeadY_Mm = target.OriginY;
                 primaryFace.HeadZ_Mm = target.OriginZ;
@@ -226,11 +226,11 @@ public class PresenceMonitor {
             // Phase 3: Evaluate physical proxemics, calculate distance, and apply dynamic threat criteria
             foreach (var bystander in bystanderFaces) {
                 // Calculate raw monocular 3D perspective linear distance in meters
-                bystander.EstimatedDistanceMeters = GazeEstimator.EstimateViewingDistance(bystander, frameWidth, frameHeight, engine.CameraHFOV);
+                bystander.EstimatedDistanceMeters = GazeEstimator.EstimateViewingDistance(bystander, frameWidth, frameHeight, settings.CameraHFOV);
 
                 // Calculate face horizontal normalized position (-1.0 to 1.0), convert to angular parallax shift in degrees
                 float normalizedX = (float)(((bystander.Box.X + bystander.Box.Width / 2f) / frameWidth) - 0.5) * 2f;
-                float parallaxDegrees = normalizedX * ((float)engine.CameraHFOV / 2f);
+                float parallaxDegrees = normalizedX * ((float)settings.CameraHFOV / 2f);
 
                 bystander.NormalizedX = Math.Round(normalizedX, 3);
                 bystander.ParallaxOffset = Math.Round(parallaxDegrees, 1);
@@ -244,12 +244,12 @@ public class PresenceMonitor {
                 double dynamicMinPitch;
                 double dynamicMaxPitch;
 
-                if (engine.AutoCalibrateScreenCone) {
+                if (settings.AutoCalibrateScreenCone) {
                     var (cYaw, cMinPitch, cMaxPitch) = DisplayMetrics.ComputeViewingAngles(
-                        engine.ScreenWidthMm,
-                        engine.ScreenHeightMm,
+                        settings.ScreenWidthMm,
+                        settings.ScreenHeightMm,
                         distMm,
-                        engine.EyeGazeSlackDegrees);
+                        settings.EyeGazeSlackDegrees);
                     dynamicMaxYaw = cYaw;
                     dynamicMinPitch = cMinPitch;
                     dynamicMaxPitch = cMaxPitch;
@@ -257,9 +257,9 @@ public class PresenceMonitor {
                     bystander.DynamicMinPitch = dynamicMinPitch;
                     bystander.DynamicMaxPitch = dynamicMaxPitch;
                 } else {
-                    dynamicMaxYaw = engine.GazeYawThresholdDegrees;
-                    dynamicMinPitch = -engine.GazePitchThresholdDegrees;
-                    dynamicMaxPitch = Math.Max(12.0, engine.GazePitchThresholdDegrees * 0.6);
+                    dynamicMaxYaw = settings.GazeYawThresholdDegrees;
+                    dynamicMinPitch = -settings.GazePitchThresholdDegrees;
+                    dynamicMaxPitch = Math.Max(12.0, settings.GazePitchThresholdDegrees * 0.6);
                     bystander.DynamicMaxYaw = dynamicMaxYaw;
                     bystander.DynamicMinPitch = dynamicMinPitch;
                     bystander.DynamicMaxPitch = dynamicMaxPitch;
@@ -267,11 +267,11 @@ public class PresenceMonitor {
 
                 // Stage 1: Spatial Proxemics Gate (Distance & Proximity)
                 // 1. Must be within maximum eye verification range
-                bool isSolo = engine.SoloTestMode;
-                bool isCloseEnough = isSolo || bystander.EstimatedDistanceMeters <= engine.MaxEyeVerificationDistanceMeters;
+                bool isSolo = settings.SoloTestMode;
+                bool isCloseEnough = isSolo || bystander.EstimatedDistanceMeters <= settings.MaxEyeVerificationDistanceMeters;
                 
                 // 2. Close-range bystanders must also be wide enough relative to the primary face
-                bool isProximityMet = isCloseEnough && bystander.Box.Width >= (primaryWidth * engine.CloseRangeProximityRatio);
+                bool isProximityMet = isCloseEnough && bystander.Box.Width >= (primaryWidth * settings.CloseRangeProximityRatio);
                 bystander.IsCloseRange = isSolo || isProximityMet;
 
                 double areaRatio = bystander.Box.Width * bystander.Box.Height / Math.Max(1, primaryArea);
@@ -279,25 +279,25 @@ public class PresenceMonitor {
 
                 // Reject observers beyond MaxThreatDistanceMeters.
                 // In Solo mode, we skip secondary face area ratio checks completely.
-                if (bystander.EstimatedDistanceMeters > engine.MaxThreatDistanceMeters || (!isSolo && areaRatio < engine.MinBystanderAreaRatio)) {
+                if (bystander.EstimatedDistanceMeters > settings.MaxThreatDistanceMeters || (!isSolo && areaRatio < settings.MinBystanderAreaRatio)) {
                     bystander.IsTooSmall = true;
                     tooSmallCount++;
                 }
                 if (bystander.IsTooSmall) {
                     bystander.GateResult = GateResult.TooSmallTooFar;
-                    bystander.GateTag = bystander.EstimatedDistanceMeters > engine.MaxThreatDistanceMeters 
-                                        ? StringTable.GetString214() + bystander.EstimatedDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString216() + engine.MaxThreatDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString217()
+                    bystander.GateTag = bystander.EstimatedDistanceMeters > settings.MaxThreatDistanceMeters 
+                                        ? StringTable.GetString214() + bystander.EstimatedDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString216() + settings.MaxThreatDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString217()
                                         : StringTable.GetString275();
                     bystander.IsLookingAtScreen = false;
                     continue;
                 }
 
                 // Downward-looking faces are rejected unless the head is still facing the display.
-                bool isKeyboardDown = bystander.Pitch < engine.EyePitchPhoneThreshold && bystander.SmoothedPitch < engine.EyePitchPhoneThreshold;
-                bool isPhosphorescenceRescue = isKeyboardDown &&
-                                               GazeEstimator.IsGazeOnScreen(bystander, frameWidth, frameHeight, engine);
+                bool isKeyboardDown = bystander.Pitch < settings.EyePitchPhoneThreshold && bystander.SmoothedPitch < settings.EyePitchPhoneThreshold;
+                bool isScreenGazeRescue = isKeyboardDown &&
+                                               GazeEstimator.IsGazeOnScreen(bystander, frameWidth, frameHeight, settings);
                 
-                if (isKeyboardDown && !isPhosphorescenceRescue) {
+                if (isKeyboardDown && !isScreenGazeRescue) {
                     bystander.GateResult = GateResult.PhoneKeyboardDown;
                     bystander.GateTag = StringTable.GetString276() + bystander.Pitch.ToString(StringTable.GetString14()) + StringTable.GetString222();
                     bystander.IsLookingAtScreen = false;
@@ -312,20 +312,20 @@ public class PresenceMonitor {
                 }
 
                 // If face is actively facing display, bypass localized translational blur gates
-                if (GazeEstimator.IsGazeOnScreen(bystander, frameWidth, frameHeight, engine)) {
+                if (GazeEstimator.IsGazeOnScreen(bystander, frameWidth, frameHeight, settings)) {
                     bystander.IsHeadFacingDisplay = true;
                     bystander.IsInTransit = false;
                     
-                    var trackForNative = _activeTracks.FirstOrDefault(t => t.Id == bystander.TrackId);
+                    var bystanderTrack = _activeTracks.FirstOrDefault(t => t.Id == bystander.TrackId);
                     
                     // Bypass translational blur if aligning with display
-                    if (trackForNative != null) {
-                        trackForNative.IsInTransit = false;
-                        trackForNative.ConsecutiveHighSpeedFrames = 0;
+                    if (bystanderTrack != null) {
+                        bystanderTrack.IsInTransit = false;
+                        bystanderTrack.ConsecutiveHighSpeedFrames = 0;
                         
                         // Replace smoothed angles with the raw head pose
-                        trackForNative.SmoothedYaw = bystander.RawYaw;
-                        trackForNative.SmoothedPitch = bystander.Pitch;
+                        bystanderTrack.SmoothedYaw = bystander.RawYaw;
+                        bystanderTrack.SmoothedPitch = bystander.Pitch;
                         bystander.SmoothedYaw = bystander.RawYaw;
                         bystander.SmoothedPitch = bystander.Pitch;
                         bystander.SmoothedCorrectedYaw = Math.Round(bystander.SmoothedYaw + bystander.ParallaxOffset, 1);
@@ -334,24 +334,24 @@ public class PresenceMonitor {
                     
                     // Temporal Buffering Cache: Skip eye verification if head motion is <= 1.8 degrees within 180ms
                     bool useCachedEye = false;
-                    if (trackForNative != null && trackForNative.HasCachedEyeResult) {
-                        var timeSinceLast = now - trackForNative.LastEyeVerificationTime;
+                    if (bystanderTrack != null && bystanderTrack.HasCachedEyeResult) {
+                        var timeSinceLast = now - bystanderTrack.LastEyeVerificationTime;
                         if (timeSinceLast.TotalMilliseconds < 180 &&
-                            Math.Abs(bystander.RawYaw - trackForNative.LastEyeCheckYaw) <= 1.8 &&
-                            Math.Abs(bystander.Pitch - trackForNative.LastEyeCheckPitch) <= 1.8) {
+                            Math.Abs(bystander.RawYaw - bystanderTrack.LastEyeCheckYaw) <= 1.8 &&
+                            Math.Abs(bystander.Pitch - bystanderTrack.LastEyeCheckPitch) <= 1.8) {
                             useCachedEye = true;
                         }
                     }
 
-                    if (useCachedEye && trackForNative != null) {
-                        trackForNative.RestoreEyeResult(bystander);
+                    if (useCachedEye && bystanderTrack != null) {
+                        bystanderTrack.RestoreEyeResult(bystander);
                     } else {
                         // Stage 1.5: Eye gaze verification
                         GazeEstimator.ClassifyEyeGaze(
-                            bystander, inputFrame, focalLength, pointOffsetDist, engine);
+                            bystander, inputFrame, scaleX, scaleY, settings);
                         
                         // Cache result
-                        trackForNative?.CacheEyeResult(bystander, bystander.RawYaw, bystander.Pitch, now);
+                        bystanderTrack?.CacheEyeResult(bystander, bystander.RawYaw, bystander.Pitch, now);
                     }
                     continue;
                 }
@@ -367,8 +367,8 @@ public class PresenceMonitor {
                 
                 if (bystander.IsTooSmall) {
                     bystander.GateResult = GateResult.TooSmallTooFar;
-                    bystander.GateTag = bystander.EstimatedDistanceMeters > engine.MaxThreatDistanceMeters 
-                                        ? StringTable.GetString214() + bystander.EstimatedDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString216() + engine.MaxThreatDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString279()
+                    bystander.GateTag = bystander.EstimatedDistanceMeters > settings.MaxThreatDistanceMeters 
+                                        ? StringTable.GetString214() + bystander.EstimatedDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString216() + settings.MaxThreatDistanceMeters.ToString(StringTable.GetString215()) + StringTable.GetString279()
                                         : StringTable.GetString275();
                     bystander.IsLookingAtScreen = false;
                     continue;
@@ -385,27 +385,27 @@ public class PresenceMonitor {
                 double extendedMaxYaw = dynamicMaxYaw + 34.0;
                 if (Math.Abs(bystander.SmoothedCorrectedYaw) <= extendedMaxYaw && Math.Abs(bystander.FacialAsymmetryIndex) <= 0.65) {
                     // Eye verification cache (temporal buffering)
-                    var trackForNative = _activeTracks.FirstOrDefault(t => t.Id == bystander.TrackId);
+                    var bystanderTrack = _activeTracks.FirstOrDefault(t => t.Id == bystander.TrackId);
                     bool useCachedEye = false;
-                    if (trackForNative != null && trackForNative.HasCachedEyeResult) {
-                        var timeSinceLast = now - trackForNative.LastEyeVerificationTime;
+                    if (bystanderTrack != null && bystanderTrack.HasCachedEyeResult) {
+                        var timeSinceLast = now - bystanderTrack.LastEyeVerificationTime;
                         if (timeSinceLast.TotalMilliseconds < 220 &&
-                            Math.Abs(bystander.SmoothedCorrectedYaw - trackForNative.LastEyeCheckYaw) <= 2.2 &&
-                            Math.Abs(bystander.SmoothedPitch - trackForNative.LastEyeCheckPitch) <= 2.2) {
+                            Math.Abs(bystander.SmoothedCorrectedYaw - bystanderTrack.LastEyeCheckYaw) <= 2.2 &&
+                            Math.Abs(bystander.SmoothedPitch - bystanderTrack.LastEyeCheckPitch) <= 2.2) {
                             useCachedEye = true;
                         }
                     }
 
-                    if (useCachedEye && trackForNative != null) {
+                    if (useCachedEye && bystanderTrack != null) {
                         // Apply cached evaluation state directly
-                        trackForNative.RestoreEyeResult(bystander);
+                        bystanderTrack.RestoreEyeResult(bystander);
                     } else {
                         // Eye gaze verification
                         GazeEstimator.ClassifyEyeGaze(
-                            bystander, inputFrame, focalLength, pointOffsetDist, engine);
+                            bystander, inputFrame, scaleX, scaleY, settings);
                         
                         // Cache the result
-                        trackForNative?.CacheEyeResult(bystander, bystander.SmoothedCorrectedYaw, bystander.SmoothedPitch, now);
+                        bystanderTrack?.CacheEyeResult(bystander, bystander.SmoothedCorrectedYaw, bystander.SmoothedPitch, now);
                     }
                 } else {
                     bystander.GateResult = GateResult.GazeOutside;
@@ -420,7 +420,7 @@ public class PresenceMonitor {
 
             // Phase 4: Evaluate dwell times per tracked bystander and compute distance sensitive threat escalation
             double maxDwell = 0;
-            global::App.Calibration.TrackedFace? peakFace = null;
+            TrackedFace? peakFace = null;
 
             foreach (var bystander in bystanderFaces) {
                 var track = _activeTracks.FirstOrDefault(t => t.Id == bystander.TrackId);
@@ -435,7 +435,7 @@ public class PresenceMonitor {
                         bystander.DwellSeconds = track.DwellSeconds;
 
                         // Distance-sensitive dwell threshold escalation
-                        double effectiveThreshold = engine.ComputeDwellThreshold(bystander.EstimatedDistanceMeters);
+                        double effectiveThreshold = settings.ComputeDwellThreshold(bystander.EstimatedDistanceMeters);
 
                         if (elapsed >= effectiveThreshold) {
                             track.ThreatLevel = ThreatState.Confirmed;
@@ -479,11 +479,11 @@ public class PresenceMonitor {
                 peakFace = bystanderFaces.OrderBy(f => Math.Abs(f.SmoothedCorrectedYaw)).First(); // Fallback to most frontal face
             }
 
-            result.ScreenTiltDegrees = engine.ScreenTiltDegrees;
-            result.IsLidTiltCalibrated = engine.IsLidTiltCalibrated;
-            result.ScreenMarginBufferMm = engine.ScreenMarginBufferMm;
-            result.CalibrationSampleCount = engine.IsLidTiltCalibrated ? 1 : 0;
-            result.CalibrationStatusText = engine.LastCalibrationSummary;
+            result.ScreenTiltDegrees = settings.ScreenTiltDegrees;
+            result.IsLidTiltCalibrated = settings.IsLidTiltCalibrated;
+            result.ScreenMarginBufferMm = settings.ScreenMarginBufferMm;
+            result.CalibrationSampleCount = settings.IsLidTiltCalibrated ? 1 : 0;
+            result.CalibrationStatusText = settings.LastCalibrationSummary;
 
             // Populate flat parameters for peak/pooled bystander face
             if (peakFace != null) {
@@ -523,7 +523,7 @@ public class PresenceMonitor {
                 result.TargetEyesVisible = peakFace.AreEyesVisible;
 
                 // Thumbnail WPF BitmapSource Conversion
-                if (engine.ShowEyeCropThumbnail && peakFace.EyeCropThumbnail != null && !peakFace.EyeCropThumbnail.IsDisposed) {
+                if (settings.ShowEyeCropThumbnail && peakFace.EyeCropThumbnail != null && !peakFace.EyeCropThumbnail.IsDisposed) {
                     try {
                         var bitmapSource = BitmapSourceConverter.ToBitmapSource(peakFace.EyeCropThumbnail);
                         bitmapSource.Freeze(); // Crucial for cross-thread WPF UI accessibility
@@ -546,12 +546,12 @@ public class PresenceMonitor {
             // Populate aggregate metrics
             result.ActiveDwellSeconds = Math.Round(maxDwell, 1);
             result.IsTargetLookingAtScreen = maxDwell > 0.05 || (peakFace?.IsLookingAtScreen ?? false);
-            var effectiveDwellThreshold = engine.ComputeDwellThreshold(peakFace?.EstimatedDistanceMeters ?? 1.2);
+            var effectiveDwellThreshold = settings.ComputeDwellThreshold(peakFace?.EstimatedDistanceMeters ?? 1.2);
             result.DwellThresholdSeconds = effectiveDwellThreshold;
 
             // Evaluate Screen Alert permission
             bool screenAlertAllowed = _alertGuard == null || _alertGuard();
-            bool targetWithinThreatDistance = peakFace == null || peakFace.EstimatedDistanceMeters <= engine.MaxThreatDistanceMeters;
+            bool targetWithinThreatDistance = peakFace == null || peakFace.EstimatedDistanceMeters <= settings.MaxThreatDistanceMeters;
 
             // Final Threat State transition with distance-sensitive threshold gating
             if (screenAlertAllowed && targetWithinThreatDistance && maxDwell >= effectiveDwellThreshold) {
@@ -577,7 +577,7 @@ public class PresenceMonitor {
     /// Matches faces to existing tracks by centroid distance, detects fast movement
     /// and calculates smoothed head angles.
     /// </summary>
-    private void UpdateTracks(List<global::App.Calibration.TrackedFace> facesInFrame, ShieldSettings engine, int frameWidth, int frameHeight, DateTime now) {
+    private void UpdateTracks(List<TrackedFace> facesInFrame, ShieldSettings settings, int frameWidth, int frameHeight, DateTime now) {
         // Zero-GC collection reuse: Clear pre-allocated overlapping tracks buffer instead of allocating on heap
         _overlappingTracksBuffer.Clear();
         var unclaimedTracks = _overlappingTracksBuffer;
@@ -587,7 +587,7 @@ public class PresenceMonitor {
 
         foreach (var face in facesInFrame) {
             var faceCenter = new Point2f((face.Box.X + face.Box.Width / 2f) / frameWidth, (face.Box.Y + face.Box.Height / 2f) / frameHeight);
-            TrackedFace? matchedTrack = null;
+            FaceTrack? matchedTrack = null;
             double minDistance = 0.30; // Max tolerated match distance
 
             foreach (var track in unclaimedTracks) {
@@ -609,7 +609,7 @@ public class PresenceMonitor {
                 face.NormalizedVelocityX = Math.Round(vx, 3);
 
                 // 2. Check sustained high-speed transit (Motion Blur / Fast walk rejection)
-                if (vx > engine.MaxStationarySpeedThreshold) {
+                if (vx > settings.MaxStationarySpeedThreshold) {
                     matchedTrack.ConsecutiveHighSpeedFrames++;
                 } else {
                     matchedTrack.ConsecutiveHighSpeedFrames = 0;
@@ -627,7 +627,7 @@ public class PresenceMonitor {
                 }
 
                 // 3. Exponential Moving Average (EMA) Angle Smoothing
-                double alpha = Math.Clamp(engine.AngleSmoothingAlpha, 0.1, 0.95);
+                double alpha = Math.Clamp(settings.AngleSmoothingAlpha, 0.1, 0.95);
                 if (matchedTrack.HasSmoothedAngles) {
                     matchedTrack.SmoothedYaw = (alpha * face.Yaw) + ((1.0 - alpha) * matchedTrack.SmoothedYaw);
                     matchedTrack.SmoothedPitch = (alpha * face.Pitch) + ((1.0 - alpha) * matchedTrack.SmoothedPitch);
@@ -652,7 +652,7 @@ public class PresenceMonitor {
                 // No match: Register new track
                 int newId = _nextTrackId++;
                 face.TrackId = newId;
-                _activeTracks.Add(new TrackedFace {
+                _activeTracks.Add(new FaceTrack {
                     Id = newId,
                     Centroid = faceCenter,
                     Box = face.Box,
@@ -786,7 +786,7 @@ public class PresenceMonitor {
     }
 
     /// <summary>Evaluates primary target tracking score by combining normalized surface area, physical distance, and boresight coordinate offset centering.</summary>
-    private double EvaluatePrimaryScore(global::App.Calibration.TrackedFace face, ShieldSettings engine, int frameWidth, int frameHeight) {
+    private double EvaluatePrimaryScore(TrackedFace face, ShieldSettings settings, int frameWidth, int frameHeight) {
         var area = face.Box.Width * face.Box.Height;
         
         // Evaluate estimated physical target distance
@@ -819,7 +819,7 @@ public class PresenceMonitor {
     }
 
     /// <summary>Internal class maintaining a sliding temporal window of tracked person data.</summary>
-    private class TrackedFace {
+    private class FaceTrack {
         public int Id { get; set; }
         public Point2f Centroid { get; set; }
         public Rect Box { get; set; }
@@ -858,7 +858,7 @@ public class PresenceMonitor {
         public string CachedScreenRelativeEyeDirection { get; set; } = string.Empty;
         public Rect CachedNativeEyeCropRect { get; set; }
 
-        public void CacheEyeResult(global::App.Calibration.TrackedFace f, double yaw, double pitch, DateTime now) {
+        public void CacheEyeResult(TrackedFace f, double yaw, double pitch, DateTime now) {
             LastEyeVerificationTime = now;
             LastEyeCheckYaw = yaw;
             LastEyeCheckPitch = pitch;
@@ -878,7 +878,7 @@ public class PresenceMonitor {
             CachedNativeEyeCropRect = f.NativeEyeCropRect;
         }
 
-        public void RestoreEyeResult(global::App.Calibration.TrackedFace f) {
+        public void RestoreEyeResult(TrackedFace f) {
             f.IsLookingAtScreen = CachedIsLookingAtScreen;
             f.GateResult = CachedGateResult;
             f.GateTag = CachedGateTag;
