@@ -114,8 +114,6 @@ public static class StringTable
     public static string GetString110() => "calibration_samples.json";
     public static string GetString111() => "";
     public static string GetString112() => " (virtual)";
-    public static string GetString113() => "Software\\Microsoft\\Windows\\CurrentVersion\\CapabilityAccessManager\\ConsentStore\\webcam";
-    public static string GetString114() => "Software\\Microsoft\\Windows\\CurrentVersion\\CapabilityAccessManager\\ConsentStore\\microphone";
     public static string GetString115() => "msteams";
     public static string GetString116() => "Microsoft Teams";
     public static string GetString117() => "teams";
@@ -246,10 +244,8 @@ public static class StringTable
     public static string GetString340() => "0";
     public static string GetString341() => "° P:";
     public static string GetString365() => "Elmelio.ShoulderSurfing";
-    public static string GetString366() => "Local\\Gazecam_SingleInstance_Mutex";
     public static string GetString367() => "Failed to create the single-instance mutex";
     public static string GetString368() => "Another instance is already running; waking it up";
-    public static string GetString369() => "Local\\Gazecam_WakeUp_Event";
     public static string GetString370() => "Failed to signal the running instance";
     public static string GetString371() => "Failed to register the wake-up event";
     public static string GetString372() => "ShoulderSurfing starting";

@@ -44,7 +44,7 @@ public class App : Application
 
             var createdNew = false;
             ShieldSettings settings;
-            try { singleInstanceMutex = new Mutex(true, StringTable.GetString366(), out createdNew); }
+            try { singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out createdNew); }
             catch (AbandonedMutexException) { createdNew = true; }
             catch (Exception ex) { LogError(StringTable.GetString367(), ex); createdNew = true; }
 
@@ -53,7 +53,7 @@ public class App : Application
                 LogInfo(StringTable.GetString368());
                 try
                 {
-                    if (EventWaitHandle.TryOpenExisting(StringTable.GetString369(), out var h))
+                    if (EventWaitHandle.TryOpenExisting(WakeUpEventName, out var h))
                     {
                         h.Set();
                         h.Dispose();
@@ -70,7 +70,7 @@ public class App : Application
 
             try
             {
-                wakeUpEvent = new EventWaitHandle(false, EventResetMode.AutoReset, StringTable.GetString369());
+                wakeUpEvent = new EventWaitHandle(false, EventResetMode.AutoReset, WakeUpEventName);
                 wakeUpRegistration = ThreadPool.RegisterWaitForSingleObject(wakeUpEvent, OnWakeUpSignaled, null, -1, false);
             }
             catch (Exception ex)

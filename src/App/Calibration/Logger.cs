@@ -12,7 +12,7 @@ namespace App.Calibration
             ShoulderSurfingApp.Commercial.App.LogError(message, ex);
         }
 
-        public static void LogDefault()
+        public static void ForceShutdown()
         {
             ShoulderSurfingApp.Commercial.App.ForceShutdown();
         }

@@ -67,11 +67,11 @@ namespace App.Calibration
                 string subKey = System.IO.Path.GetFileNameWithoutExtension(
                     System.Environment.ProcessPath ?? string.Empty).ToLowerInvariant();
 
-                if (ScanConsentStore(StringTable.GetString113(), subKey, false, out appName))
+                if (ScanConsentStore(WebcamConsentKey, subKey, false, out appName))
                 {
                     return true;
                 }
-                if (ScanConsentStore(StringTable.GetString114(), subKey, true, out appName))
+                if (ScanConsentStore(MicrophoneConsentKey, subKey, true, out appName))
                 {
                     return true;
                 }
