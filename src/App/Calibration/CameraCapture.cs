@@ -1153,10 +1153,10 @@ namespace App.Calibration
                 var chipRect = new Rect(x, y, totalW, totalH);
 
                 // Chip backdrop — dark navy.
-                Cv2.Rectangle(frame, chipRect, new Scalar((double)26, (double)20, (double)18), -1);
+                Cv2.Rectangle(frame, chipRect, new Scalar(26, 20, 18), -1);
 
                 // Subtle outline so the chip lifts off the underlying video.
-                Cv2.Rectangle(frame, chipRect, new Scalar((double)58, (double)50, (double)44), 1, lineType: LineTypes.AntiAlias);
+                Cv2.Rectangle(frame, chipRect, new Scalar(58, 50, 44), 1, lineType: LineTypes.AntiAlias);
 
                 // Accent dot centered vertically on the chip.
                 int dotX = x + padX + dotR;
@@ -1190,8 +1190,8 @@ namespace App.Calibration
                 int y = System.Math.Min(frame.Height - totalH - 4, rect.Bottom + 6);
                 var chipRect = new Rect(x, y, totalW, totalH);
 
-                Cv2.Rectangle(frame, chipRect, new Scalar((double)26, (double)20, (double)18), -1);
-                Cv2.Rectangle(frame, chipRect, new Scalar((double)58, (double)50, (double)44), 1, lineType: LineTypes.AntiAlias);
+                Cv2.Rectangle(frame, chipRect, new Scalar(26, 20, 18), -1);
+                Cv2.Rectangle(frame, chipRect, new Scalar(58, 50, 44), 1, lineType: LineTypes.AntiAlias);
 
                 var textOrigin = new OpenCvSharp.Point(x + padX, y + totalH - padY - 1);
                 Cv2.PutText(frame, eyeText, textOrigin, HersheyFonts.HersheySimplex, 0.31, color, thickness: 1, lineType: LineTypes.AntiAlias);

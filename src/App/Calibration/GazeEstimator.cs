@@ -329,13 +329,13 @@ namespace App.Calibration
             float parallaxOffset = normalizedX * ((float)cameraHFOVDegrees / 2.0f);
             float correctedYaw = (float)face.Yaw + parallaxOffset;
 
-            face.NormalizedX = Math.Round((double)normalizedX, 3);
-            face.ParallaxOffset = Math.Round((double)parallaxOffset, 1);
-            face.CorrectedYaw = Math.Round((double)correctedYaw, 1);
-            face.ScreenTargetYaw = Math.Round((double)(-parallaxOffset), 1);
+            face.NormalizedX = Math.Round(normalizedX, 3);
+            face.ParallaxOffset = Math.Round(parallaxOffset, 1);
+            face.CorrectedYaw = Math.Round(correctedYaw, 1);
+            face.ScreenTargetYaw = Math.Round(-parallaxOffset, 1);
             face.TotalGazeYaw = face.Yaw;
             face.TotalGazePitch = face.Pitch;
-            face.GazeErrorYaw = Math.Round((double)correctedYaw, 1);
+            face.GazeErrorYaw = Math.Round(correctedYaw, 1);
 
             bool withinCone = Math.Abs(face.CorrectedYaw) <= maxYawDegrees && face.Pitch >= minPitchDegrees && face.Pitch <= maxPitchDegrees;
             face.LookingProbability = GazeCalibrator.Instance.PredictProbability(face, maxYawDegrees);

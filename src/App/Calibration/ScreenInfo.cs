@@ -53,7 +53,7 @@ namespace App.Calibration
 
                     if (width > 50 && height > 50)
                     {
-                        double diag = Math.Sqrt((double)(width * width + height * height)) / 25.4;
+                        double diag = Math.Sqrt(width * width + height * height) / 25.4;
                         cached = new ScreenInfo { WidthMm=width, HeightMm=height, DiagonalInches=Math.Round(diag, 1),
                                           PixelWidth=px, PixelHeight=py, Dpi=dpi > 0 ? dpi : 96 };
                         return cached;

@@ -98,7 +98,7 @@ namespace App.Calibration
             }
             else
             {
-                double fraction = (distance - 1.15) / 0.6500000000000001;
+                double fraction = (distance - 1.15) / (1.8 - 1.15);
                 return Math.Round(baseThreshold + fraction * 0.8, 1);
             }
         }
