@@ -12,18 +12,18 @@ namespace ShoulderSurfingApp.UI
 {
     public partial class IntrusionGalleryWindow : Window
     {
-        private readonly SnapshotStore _actionManager;
+        private readonly SnapshotStore _snapshotStore;
         private readonly List<GalleryItem> _galleryItems = new();
 
-        public IntrusionGalleryWindow(SnapshotStore intruderActionManager)
+        public IntrusionGalleryWindow(SnapshotStore snapshotStore)
         {
             TitleBarTheme.ApplyDarkTitleBar(this);
             InitializeComponent();
-            _actionManager = intruderActionManager;
+            _snapshotStore = snapshotStore;
             
             this.Loaded += (_, _) => RefreshGallery();
-            _actionManager.IntrusionCaptured += OnIntrusionCaptured;
-            this.Closed += (_, _) => _actionManager.IntrusionCaptured -= OnIntrusionCaptured;
+            _snapshotStore.IntrusionCaptured += OnIntrusionCaptured;
+            this.Closed += (_, _) => _snapshotStore.IntrusionCaptured -= OnIntrusionCaptured;
         }
 
         private void OnIntrusionCaptured(SnapshotRecord _)
@@ -37,7 +37,7 @@ namespace ShoulderSurfingApp.UI
             {
                 _galleryItems.Clear();
 
-                var captures = _actionManager.GetSnapshots();
+                var captures = _snapshotStore.GetSnapshots();
                 
                 foreach (var capture in captures)
                 {
@@ -138,7 +138,7 @@ namespace ShoulderSurfingApp.UI
                 var captureId = element.Tag as string;
                 if (captureId != null)
                 {
-                    _actionManager.DeleteSnapshot(captureId);
+                    _snapshotStore.DeleteSnapshot(captureId);
                     RefreshGallery();
                 }
             }
@@ -151,14 +151,14 @@ namespace ShoulderSurfingApp.UI
                 
             if (result == MessageBoxResult.Yes)
             {
-                _actionManager.DeleteAllSnapshotFiles();
+                _snapshotStore.DeleteAllSnapshotFiles();
                 RefreshGallery();
             }
         }
 
         private void OpenFolderButton_Click(object sender, RoutedEventArgs e)
         {
-            _actionManager.OpenSnapshotFolder();
+            _snapshotStore.OpenSnapshotFolder();
         }
 
         private void RefreshButton_Click(object sender, RoutedEventArgs e)

@@ -9,7 +9,7 @@ namespace ShoulderSurfingApp.UI
 {
     public partial class LicenseDialog : Window
     {
-        private readonly LicenseManager _monitor;
+        private readonly LicenseManager _licenseManager;
         private readonly System.Windows.Media.SolidColorBrush _successBrush =
             new(System.Windows.Media.Color.FromRgb(0x7E, 0xE7, 0x87));
 
@@ -19,17 +19,17 @@ namespace ShoulderSurfingApp.UI
         private readonly System.Windows.Media.SolidColorBrush _errorBrush =
             new(System.Windows.Media.Color.FromRgb(0xFF, 0x7B, 0x72));
 
-        public LicenseDialog(LicenseManager monitor)
+        public LicenseDialog(LicenseManager licenseManager)
         {
             TitleBarTheme.ApplyDarkTitleBar(this);
             InitializeComponent();
-            _monitor = monitor;
+            _licenseManager = licenseManager;
             RefreshLicenseStatus();
         }
 
         private void RefreshLicenseStatus()
         {
-            var info = _monitor.LicenseInfo;
+            var info = _licenseManager.LicenseInfo;
             HwidText.Text = info.MachineHwid;
             StatusText.Text = info.StatusSummary;
             
@@ -100,7 +100,7 @@ namespace ShoulderSurfingApp.UI
 
             try
             {
-                var result = await _monitor.ActivateLicenseAsync(key);
+                var result = await _licenseManager.ActivateLicenseAsync(key);
                 var success = result.Item1;
                 var message = result.Item2;
 
@@ -149,7 +149,7 @@ namespace ShoulderSurfingApp.UI
             
             try
             {
-                var deactResult = await _monitor.DeactivateLicenseAsync();
+                var deactResult = await _licenseManager.DeactivateLicenseAsync();
                 RefreshLicenseStatus();
                 MessageText.Text = deactResult.Item2;
                 MessageText.Foreground = _warningBrush;
