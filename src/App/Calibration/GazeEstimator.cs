@@ -518,10 +518,10 @@ namespace App.Calibration
                                 return;
                             }
 
-                            double lenientMaxYaw2 = Math.Max(face.DynamicMaxYaw, config.GazeYawThresholdDegrees);
-                            face.LookingProbability = GazeCalibrator.Instance.PredictProbability(face, lenientMaxYaw2);
+                            double lenientMaxYaw = Math.Max(face.DynamicMaxYaw, config.GazeYawThresholdDegrees);
+                            face.LookingProbability = GazeCalibrator.Instance.PredictProbability(face, lenientMaxYaw);
 
-                            bool cropHeadFacingOk = face.IsHeadFacingDisplay || Math.Abs(face.GazeErrorYaw) <= lenientMaxYaw2;
+                            bool cropHeadFacingOk = face.IsHeadFacingDisplay || Math.Abs(face.GazeErrorYaw) <= lenientMaxYaw;
                             face.IsLookingAtScreen = cropHeadFacingOk && face.Pitch >= config.EyePitchPhoneThreshold;
                             face.GateResult = face.IsLookingAtScreen ? GateResult.ConfirmedScreenGazeViaHead : GateResult.FailedEyeTracking;
                             face.GateTag = face.IsLookingAtScreen
