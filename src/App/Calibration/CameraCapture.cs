@@ -63,7 +63,7 @@ namespace App.Calibration
         public bool HasPreviewConsumers => Volatile.Read(ref _previewSubscriberCount) > 0;
 
         public event Action<int, string>? CameraChanged;
-        public List<CalibrationMarker> AvailableCameras { get; private set; } = new List<CalibrationMarker>();
+        public List<CameraDevice> AvailableCameras { get; private set; } = new List<CameraDevice>();
         public string ActiveCameraName { get; private set; } = string.Empty;
         public int ActiveCameraIndex { get; private set; } = 0;
 

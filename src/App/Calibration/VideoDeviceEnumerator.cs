@@ -20,9 +20,9 @@ namespace App.Calibration
             StringTable.GetString205(), StringTable.GetString206(), StringTable.GetString207(), StringTable.GetString208()
         };
 
-        public static List<CalibrationMarker> EnumerateDevices()
+        public static List<CameraDevice> EnumerateDevices()
         {
-            var result = new List<CalibrationMarker>();
+            var result = new List<CameraDevice>();
             try
             {
                 var systemDeviceEnumId = new Guid(StringTable.GetString195());
@@ -54,7 +54,7 @@ namespace App.Calibration
                                 if (friendlyName.IndexOf(marker, StringComparison.OrdinalIgnoreCase) >= 0)
                                 { isVirtual = true; break; }
                             }
-                            result.Add(new CalibrationMarker { Index = i, Name = friendlyName, IsVirtual = isVirtual });
+                            result.Add(new CameraDevice { Index = i, Name = friendlyName, IsVirtual = isVirtual });
                         }
                     }
                     catch { }
