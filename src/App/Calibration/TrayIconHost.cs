@@ -166,7 +166,7 @@ public class TrayIconHost : IDisposable
         if (_taskbarCreatedMessage != 0 && msg == _taskbarCreatedMessage)
         {
             // Explorer restarted — re-register icon.
-            _notifyActive = Shell_NotifyIcon(0, ref _notifyData);
+            _notifyActive = Shell_NotifyIcon(NimAdd, ref _notifyData);
             handled = true;
             return IntPtr.Zero;
         }
