@@ -70,9 +70,9 @@ namespace App.Calibration
         /// Extracts a normalized feature vector from a tracked face
         /// relative to the calibrated neutral reference yaw.
         /// </summary>
-        private double[] ExtractFeaturesVector(TrackedFace s, double symmetricYaw = 42.0)
+        private double[] ExtractFeaturesVector(TrackedFace s, double maxYaw = 42.0)
         {
-            double effectiveCalib = Math.Max(15.0, symmetricYaw);
+            double effectiveCalib = Math.Max(15.0, maxYaw);
             // 1. Normalized Gaze Error Feature (f1) relative to neutral midpoint
             double absGazeErr = Math.Abs(s.GazeErrorYaw != 0 ? s.GazeErrorYaw : s.CorrectedYaw);
             double gazeF = Math.Clamp(absGazeErr / effectiveCalib, 0.0, 2.5);
@@ -115,14 +115,14 @@ namespace App.Calibration
         /// <summary>
         /// Evaluates a tracked face through the active customized Logistic Regression model weights.
         /// </summary>
-        public double PredictProbability(TrackedFace s, double symmetricYaw = 42.0)
+        public double PredictProbability(TrackedFace s, double maxYaw = 42.0)
         {
             if (s == null) return 0.0;
 
             var w = _currentWeights.Weights;
             if (w == null || w.Length < 6) return 0.5;
 
-            double[] x = ExtractFeaturesVector(s, symmetricYaw);
+            double[] x = ExtractFeaturesVector(s, maxYaw);
 
             double z = _currentWeights.Bias +
                        (w[0] * x[0]) +

@@ -27,9 +27,9 @@ namespace App.Calibration
             }
         }
 
-        public static void TrimWorkingSetThrottled(ThreatState severity)
+        public static void TrimWorkingSetThrottled(ThreatState state)
         {
-            if (severity != ThreatState.Safe) {
+            if (state != ThreatState.Safe) {
                 return;
             }
 

@@ -75,16 +75,16 @@ namespace App.Calibration
         /// inner = negative of the full-height angle plus the margin and 10, clamped to 22..40.
         /// side  = symmetric cone from the margin plus 4, clamped to 12..20.
         /// </summary>
-        public static (double outer, double inner, double side) ComputeViewingAngles(double widthMm, double heightMm, double distanceMm, double quiet = 14.0)
+        public static (double outer, double inner, double side) ComputeViewingAngles(double widthMm, double heightMm, double distanceMm, double margin = 14.0)
         {
             double distMm = Math.Clamp(distanceMm, 400, 4500);
 
             double aDown = Math.Atan2(widthMm / 2.0, distMm)  * 180.0 / Math.PI; // ~ half-width angle
             double aUp   = Math.Atan2(heightMm,   distMm)     * 180.0 / Math.PI; // ~ full-height angle
 
-            double outer  = Math.Clamp(Math.Round(aDown + quiet,        1), 18, 38);
-            double inner  = -Math.Clamp(Math.Round(aUp + quiet + 10.0,  1), 22, 40);
-            double side   = Math.Clamp(Math.Round(quiet + 4.0,         1), 12, 20);
+            double outer  = Math.Clamp(Math.Round(aDown + margin,       1), 18, 38);
+            double inner  = -Math.Clamp(Math.Round(aUp + margin + 10.0, 1), 22, 40);
+            double side   = Math.Clamp(Math.Round(margin + 4.0,        1), 12, 20);
 
             return (outer, inner, side);
         }
