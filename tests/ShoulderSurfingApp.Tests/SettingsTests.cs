@@ -16,6 +16,7 @@ public class SettingsTests
             ShieldBlurOpacity = 70,
             NotchStyle = NotchStyle.Floating,
             GazeSensitivityDegrees = 30,
+            GazePitchThresholdDegrees = 40,
             SessionOnlySnapshots = true
         };
         settings.SaveSettings();
@@ -28,6 +29,7 @@ public class SettingsTests
         Assert.Equal(70, loaded.ShieldBlurOpacity);
         Assert.Equal(NotchStyle.Floating, loaded.NotchStyle);
         Assert.Equal(30, loaded.GazeSensitivityDegrees);
+        Assert.Equal(40, loaded.GazePitchThresholdDegrees);
         Assert.True(loaded.SessionOnlySnapshots);
     }
 
@@ -38,6 +40,7 @@ public class SettingsTests
         Assert.Equal(1.2, settings.ComputeDwellThreshold(0.9));
         Assert.Equal(1.6, settings.ComputeDwellThreshold(1.475));
         Assert.Equal(2.0, settings.ComputeDwellThreshold(2.5));
+        Assert.Equal(1.2, settings.EffectiveDwellThreshold);
 
         settings.AutoDwellTime = false;
         Assert.Equal(1.2, settings.ComputeDwellThreshold(2.5));

@@ -95,6 +95,8 @@ public class SnapshotTests
 
         File.Delete(Path.Combine(store.StorageDirectory, "index.json"));
         Assert.Equal(kept.FilePath, Assert.Single(store.GetSnapshots()).FilePath);
+        File.WriteAllText(Path.Combine(store.StorageDirectory, "index.json"), "not json");
+        Assert.Equal(kept.FilePath, Assert.Single(store.GetSnapshots()).FilePath);
 
         store.DeleteAllSnapshotFiles();
         Assert.Empty(store.GetSnapshots());

@@ -25,6 +25,12 @@ public class WalkAwayTests
         guard.Update(new List<TrackedFace> { owner }, owner, tracker, DateTime.UtcNow);
         Assert.True(guard.IsUserEnrolled);
 
+        var stranger = Owner();
+        stranger.Landmarks[3].Y += 20;
+        stranger.Landmarks[4].Y += 20;
+        guard.Update(new List<TrackedFace> { stranger }, stranger, tracker, DateTime.UtcNow);
+        Assert.Equal(5, guard.EnrolledSampleCount);
+
         guard.Update(new List<TrackedFace>(), null, tracker, DateTime.UtcNow.AddSeconds(-1));
         Assert.False(guard.IsUserAway);
 

@@ -79,7 +79,7 @@ namespace App.Calibration
         }
 
         [System.Text.Json.Serialization.JsonIgnore]
-        public double EffectiveDwellThreshold => this.AutoDwellTime ? 1.0 : this.DwellThresholdSeconds;
+        public double EffectiveDwellThreshold => this.AutoDwellTime ? this.ComputeDwellThreshold(0.0) : this.DwellThresholdSeconds;
 
         public double ComputeDwellThreshold(double distance)
         {
@@ -211,6 +211,7 @@ namespace App.Calibration
             set => this.gazePitchThresholdDegrees = value;
         }
 
+        [System.Text.Json.Serialization.JsonIgnore]
         public double GazeSensitivityDegrees
         {
             get => this.GazeYawThresholdDegrees;

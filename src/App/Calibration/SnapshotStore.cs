@@ -122,7 +122,7 @@ namespace App.Calibration
                             } catch { }
                         }
 
-                        SaveSnapshots(records);
+                        if (!SaveSnapshots(records)) throw new IOException("The snapshot index could not be written: " + indexFilePath);
                     }
 
                     Logger.Log($"{StringTable.GetString554()}{fileName}{StringTable.GetString306()}{dwellSeconds.ToString(StringTable.GetString14())}{StringTable.GetString555()}{distanceMeters.ToString(StringTable.GetString14())}{StringTable.GetString556()}");
@@ -210,8 +210,13 @@ namespace App.Calibration
                 if (!Directory.Exists(snapshotDirectory)) return new List<SnapshotRecord>();
 
                 if (File.Exists(indexFilePath)) {
-                    string json = File.ReadAllText(indexFilePath);
-                    var stored = System.Text.Json.JsonSerializer.Deserialize<List<SnapshotRecord>>(json);
+                    List<SnapshotRecord>? stored = null;
+                    try {
+                        string json = File.ReadAllText(indexFilePath);
+                        stored = System.Text.Json.JsonSerializer.Deserialize<List<SnapshotRecord>>(json);
+                    } catch {
+                        // A corrupt or unreadable index is rebuilt from the snapshot files below.
+                    }
                     if (stored != null) {
                         stored.RemoveAll(t => !File.Exists(t.FilePath));
                         return stored;
@@ -240,7 +245,7 @@ namespace App.Calibration
             }
         }
 
-        private void SaveSnapshots(List<SnapshotRecord> records)
+        private bool SaveSnapshots(List<SnapshotRecord> records)
         {
             try {
                 if (!Directory.Exists(snapshotDirectory)) {
@@ -249,7 +254,9 @@ namespace App.Calibration
 
                 string json = System.Text.Json.JsonSerializer.Serialize(records, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(indexFilePath, json);
+                return true;
             } catch {
+                return false;
             }
         }
     }

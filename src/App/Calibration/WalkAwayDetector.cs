@@ -141,7 +141,7 @@ namespace App.Calibration
                         _ownerTemplate = (double[])blob.Clone();
                         _enrolledSamples = 1;
                     }
-                    else if (_enrolledSamples < 30)
+                    else if (_enrolledSamples < 30 && ComputeDistance(_ownerTemplate, blob) <= 0.17)
                     {
                         // Smoothly blend into living template
                         for (int i = 0; i < _ownerTemplate.Length; i++)
