@@ -152,10 +152,16 @@ namespace App.Calibration
 
         public void Stop()
         {
+            Task? runTask;
             lock (_lock)
             {
                 _cts?.Cancel();
-                _runTask?.Wait(1000);
+                runTask = _runTask;
+            }
+            // The loop takes _lock to read frames, so wait for it outside the lock.
+            runTask?.Wait(1000);
+            lock (_lock)
+            {
                 _runTask = null;
                 _cts?.Dispose();
                 _cts = null;
@@ -579,7 +585,7 @@ namespace App.Calibration
             {
                 try
                 {
-                    if (_capture != null && _capture.IsOpened())
+                    if (_capture != null)
                     {
                         _capture.Release();
                         _capture.Dispose();

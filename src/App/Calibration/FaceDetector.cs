@@ -56,7 +56,7 @@ namespace App.Calibration
                     string modelPath = File.Exists(onnxModelPath) ? onnxModelPath : yunetModelPath;
                     if (!File.Exists(modelPath)) return;
 
-                    var options = new SessionOptions();
+                    using var options = new SessionOptions();
 
                     // 尝试 DirectML（显卡加速）
                     try {
@@ -73,12 +73,13 @@ namespace App.Calibration
                 } catch {
                     try {
                         string fallbackPath = File.Exists(onnxModelPath) ? onnxModelPath : yunetModelPath;
-                        var fallbackOptions = new SessionOptions();
+                        using var fallbackOptions = new SessionOptions();
                         onnxSession = new InferenceSession(fallbackPath, fallbackOptions);
                         ExecutionProviderName = StringTable.GetString564();
                         IsDirectMLActive = false;
-                    } catch {
+                    } catch (Exception ex) {
                         onnxSession = null;
+                        Logger.LogException("ONNX face detector session could not be created", ex);
                     }
                 }
             }

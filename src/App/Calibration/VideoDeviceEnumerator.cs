@@ -23,13 +23,14 @@ namespace App.Calibration
         public static List<CameraDevice> EnumerateDevices()
         {
             var result = new List<CameraDevice>();
+            IDeviceClassEnum? deviceEnum = null;
             try
             {
                 var systemDeviceEnumId = new Guid(StringTable.GetString195());
                 var categoryId = new Guid(StringTable.GetString196());
                 var enumType = Type.GetTypeFromCLSID(systemDeviceEnumId);
                 if (enumType == null) return result;
-                var deviceEnum = (IDeviceClassEnum?)Activator.CreateInstance(enumType);
+                deviceEnum = (IDeviceClassEnum?)Activator.CreateInstance(enumType);
                 if (deviceEnum == null) return result;
                 int hr = deviceEnum.CreateClassEnumerator(ref categoryId, out var monikerEnum, 0);
                 if (hr != 0 || monikerEnum == null) return result;
@@ -57,14 +58,14 @@ namespace App.Calibration
                             result.Add(new CameraDevice { Index = i, Name = friendlyName, IsVirtual = isVirtual });
                         }
                     }
-                    catch { }
+                    catch (Exception e) { Logger.LogException(StringTable.GetString199(), e); }
                     finally { if (bag != null) try { Marshal.ReleaseComObject(bag); } catch { } if (monikers[0] != null) try { Marshal.ReleaseComObject(monikers[0]); } catch { } }
                     i++;
                 }
                 Marshal.ReleaseComObject(monikerEnum);
-                Marshal.ReleaseComObject(deviceEnum);
             }
             catch (Exception e) { Logger.LogException(StringTable.GetString199(), e); }
+            finally { if (deviceEnum != null) Marshal.ReleaseComObject(deviceEnum); }
             return result;
         }
 
