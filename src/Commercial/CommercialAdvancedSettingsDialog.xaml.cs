@@ -192,6 +192,7 @@ namespace ShoulderSurfingApp.Commercial
                 return;
             }
 
+            bool wasSuppressed = _suppressEvents;
             _suppressEvents = true;
             try
             {
@@ -227,7 +228,7 @@ namespace ShoulderSurfingApp.Commercial
             }
             finally
             {
-                _suppressEvents = false;
+                _suppressEvents = wasSuppressed;
             }
         }
 
@@ -391,6 +392,7 @@ namespace ShoulderSurfingApp.Commercial
                 // Reset detection controls
                 SensitivitySlider.Value = (int)_settings.SensitivityLevel;
                 UpdateSensitivityLabel((int)_settings.SensitivityLevel);
+                UpdateDwellUi();
                 IntrusionSnapshotsCheckBox.IsChecked = _settings.EnableIntrusionSnapshots;
                 SessionOnlyCheckBox.IsChecked = _settings.SessionOnlySnapshots;
 

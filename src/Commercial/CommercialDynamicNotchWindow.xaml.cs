@@ -927,6 +927,8 @@ namespace ShoulderSurfingApp.Commercial
             }
             double centeredX = (System.Windows.SystemParameters.PrimaryScreenWidth - this.Width) / 2;
             double top = 0;
+            _settings.NotchCustomX = -1;
+            _settings.SaveSettings();
             AnimateToPosition(centeredX, top);
         }
 
